@@ -2326,7 +2326,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                     // same span is stored with the id in logsToken and
                                                     // sent as apply_time, except that a single-block
                                                     // upload reports 10.
-                                                    var applyTime = TimeSpan.FromSeconds(15) * (blocks - block);
+                                                    var applyTime = TimeSpan.FromSeconds(15 * (blocks - block));
                                                     logsToken.AddOrUpdate(id, Guid.NewGuid(),
                                                         applyTime);
 

@@ -11,15 +11,10 @@ using Brarovo.Front.Api.Data.Payments;
 using Brarovo.Front.Api.Data.User;
 using Brarovo.Front.Api.Exceptions;
 using Brarovo.Front.Api.UI;
-using Brarovo.Front.Api.TallaRel.Cash;
-using Brarovo.Front.Api.TallaRel.ExceptionS;
 using Brarovo.Front.Api.TallaRel.Extensions;
 using Brarovo.Front.Api.TallaRel.Helpers;
-using Brarovo.Front.Api.TallaRel.Messages;
 using Brarovo.Front.Api.TallaRel.Models;
 using Brarovo.Front.Api.TallaRel.Properties;
-using Brarovo.Front.Api.TallaRel.Services;
-using Brarovo.Front.Api.TallaRel.Windows;
 using Settings = Brarovo.Front.Api.TallaRel.Properties.Settings;
 namespace Brarovo.Front.Api.TallaRel
 {

@@ -59,7 +59,7 @@ public partial class Websocket : IDisposable
 						// Attempts count from 1, so staff get the error only after
 						// HoldBookingCancelAttempts failed tries. Each earlier failure shows a
 						// warning and waits one minute.
-						if (attempt >= TallaRel.Websocket.HoldBookingCancelAttempts)
+						if (attempt >= Websocket.HoldBookingCancelAttempts)
 						{
 							PluginContext.Operations.AddErrorMessage("ELSAVIA - не удалось автоматически отменить неоплаченный банкет. Отмените его вручную", "ELSAVIA");
 							break;

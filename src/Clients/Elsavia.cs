@@ -14,6 +14,10 @@ namespace Brarovo.Front.Api.TallaRel.Clients
     /// </summary>
     public static class Elsavia
     {
+        /// <summary>
+        /// The collecting ids of the restaurant that RegisterUser registers members in.
+        /// </summary>
+        internal static TipSettings TipSettings { get; set; } = new TipSettings();
 
         public static ElsaviaUserInfo GetUserInfo(string user, out string error, string restaurant_id)
         {

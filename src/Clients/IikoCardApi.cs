@@ -67,7 +67,7 @@ namespace Brarovo.Front.Api.TallaRel.Clients
             result = POST(new
             {
                 apiLogin = Settings.Default.cloud_api_key
-            }, "https://api-ru.iiko.services/api/1/access_token", out error, "POST", false);
+            }, Settings.Default.cloud_api_url + "access_token", out error, "POST", false);
 
             // Any error, including an HTTP error body, yields a null token.
             if (!string.IsNullOrEmpty(error))
@@ -196,7 +196,7 @@ namespace Brarovo.Front.Api.TallaRel.Clients
                 cardNumber,
                 type,
                 organizationId = OrgId
-            }, "https://api-ru.iiko.services/api/1/loyalty/iiko/customer/info", out error);
+            }, Settings.Default.cloud_api_url + "loyalty/iiko/customer/info", out error);
 
             if (!string.IsNullOrEmpty(error))
             {
@@ -231,7 +231,7 @@ namespace Brarovo.Front.Api.TallaRel.Clients
 
                 },
                 organizationId = OrgId
-            }, "https://api-ru.iiko.services/api/1/loyalty/iiko/calculate", out error);
+            }, Settings.Default.cloud_api_url + "loyalty/iiko/calculate", out error);
 
             if (!string.IsNullOrEmpty(error))
             {

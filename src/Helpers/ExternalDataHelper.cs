@@ -386,7 +386,7 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
 
                     var action = PendingExternalDataStore.GetRestoreAction(
                         orderFound: order != null,
-                        orderOpen: open,
+                        orderWritable: open,
                         age: DateTime.Now - pending.SavedAt,
                         lifetime: PendingExternalDataLifetime);
 

@@ -22,6 +22,13 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
         public DateTime SavedAt { get; set; }
     }
 
+    public enum PendingRestoreAction
+    {
+        Write,
+        Remove,
+        Keep
+    }
+
     /// <summary>
     /// Хранилище данных, ожидающих записи в заказ. Все вызовы сериализованы: несколько фоновых
     /// задач плагина одновременно обращаются к одному файлу.

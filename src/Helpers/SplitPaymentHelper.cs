@@ -28,8 +28,31 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
         public SplitTransferAction Action { get; set; }
     }
 
+    /// <summary>
+    /// A split between cash registers already made: the parent order, its children and what they hold.
+    /// </summary>
+    public sealed class SplitGroupCandidate
+    {
+        public Guid ParentOrderId { get; set; }
+        public List<Guid> ChildOrderIds { get; set; }
+        public List<Guid> ItemIds { get; set; }
+        public decimal Sum { get; set; }
+    }
+
     public static class SplitPaymentHelper
     {
+        /// <summary>
+        /// The group that holds every requested item, the one with the requested sum first. Null when no
+        /// group holds them all.
+        /// </summary>
+        public static SplitGroupCandidate SelectSplitGroup(List<SplitGroupCandidate> candidates, List<CreateItem> requestedItems, decimal requestedSum)
+        {
+            var matching = candidates
+                .Where(x => requestedItems.All(item => x.ItemIds.Contains(item.id)))
+                .ToList();
+            return matching.FirstOrDefault(x => x.Sum == requestedSum) ?? matching.FirstOrDefault();
+        }
+
         /// <summary>
         /// Drops null entries and zero-quantity requests. Negative quantities are kept, and a null
         /// input yields an empty list.

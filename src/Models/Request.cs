@@ -13,5 +13,8 @@ namespace Brarovo.Front.Api.TallaRel.Models
         public bool success { get; set; }
         public string description { get; set; }
         public string pos_id { get; set; }
+        public string request_id { get; set; }
+        public string version { get; set; }
+        public string error_data { get; set; }
     }
 }
