@@ -24,6 +24,8 @@ namespace Brarovo.Front.Api.TallaRel
         /// </summary>
         private static readonly TimeSpan FetchConfigTimeout = TimeSpan.FromSeconds(30);
 
+        private static readonly object SettingsSync = new object();
+
         /// <summary>
         /// Asks the service for the config to apply and waits until the fetch_config_to_apply reply
         /// has been saved (handle clears waiting_settings then) or the timeout passes. It runs on the
@@ -119,16 +121,21 @@ namespace Brarovo.Front.Api.TallaRel
         private static List<string> WriteSettings(Models.Config config)
         {
             var notApplied = new List<string>();
-            // A config object with no keys leaves DynamicKeys null.
-            foreach (var pair in config.DynamicKeys ?? new Dictionary<string, JToken>())
+            // set_config, SetConfig and fetch_config_to_apply may arrive at once; two saves of the
+            // settings file at the same time fail, so writes and saves take turns.
+            lock (SettingsSync)
             {
-                var reason = TryWriteSetting(pair.Key, pair.Value);
-                if (reason == null)
-                    continue;
-                notApplied.Add(pair.Key);
-                PluginContext.Log.Warn($"Настройка {pair.Key} не применена: {reason}");
+                // A config object with no keys leaves DynamicKeys null.
+                foreach (var pair in config.DynamicKeys ?? new Dictionary<string, JToken>())
+                {
+                    var reason = TryWriteSetting(pair.Key, pair.Value);
+                    if (reason == null)
+                        continue;
+                    notApplied.Add(pair.Key);
+                    PluginContext.Log.Warn($"Настройка {pair.Key} не применена: {reason}");
+                }
+                Settings.Default.Save();
             }
-            Settings.Default.Save();
             return notApplied;
         }
 

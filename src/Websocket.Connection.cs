@@ -96,7 +96,7 @@ namespace Brarovo.Front.Api.TallaRel
                 socket.Options.SetRequestHeader("Authorization", "Bearer " + SettingsSecretWrapper.Token);
                 try
                 {
-                    PluginContext.Log.Info("Подключаемся к сервису ELSAVIA: " + address);
+                    PluginContext.Log.Info("Подключаемся к сервису ELSAVIA: " + address.AbsoluteUri);
                     await socket.ConnectAsync(address, source.Token);
                     // The previous, closed socket is replaced only now, so senders see Open only
                     // on a connected socket.
@@ -111,6 +111,12 @@ namespace Brarovo.Front.Api.TallaRel
                 {
                     PluginContext.Log.Info("Соединение с сервисом ELSAVIA остановлено: " + ex.Message);
                     break;
+                }
+                catch (WebSocketException ex)
+                {
+                    // A service that is down or drops the line is retried every few seconds, so
+                    // this is one line without the stack.
+                    PluginContext.Log.Warn("Нет соединения с сервисом ELSAVIA: " + ex.Message);
                 }
                 catch (Exception ex)
                 {

@@ -89,7 +89,7 @@ namespace Brarovo.Front.Api.TallaRel
             }
             catch (ExternalOperationCallingException ex)
             {
-                throw new TerminalNotAvailableException($"Касса {terminal.Name} недоступна: {ex.Message}", ex);
+                throw new TerminalNotAvailableException($"Нет связи с кассой {terminal.Name} ({terminal.Id}): {ex.Message}", ex);
             }
             return string.IsNullOrEmpty(result) ? default(T) : JsonConvert.DeserializeObject<T>(result);
         }
