@@ -72,8 +72,8 @@ namespace Brarovo.Front.Api.TallaRel
         }
 
         /// <summary>
-        /// Connects in the background and keeps reconnecting until Dispose. Without ws_url nothing is
-        /// started.
+        /// Connects in the background and keeps reconnecting until Dispose. Without a usable ws_url
+        /// nothing is started.
         /// </summary>
         public void Start()
         {
@@ -84,7 +84,12 @@ namespace Brarovo.Front.Api.TallaRel
                 return;
             }
 
-            var address = new Uri(url + "?pos_id=" + Uri.EscapeDataString(Settings.Default.pos_id ?? string.Empty));
+            // A malformed address is only logged: Start runs in the plug-in's start, which must not fail.
+            if (!Uri.TryCreate(url + "?pos_id=" + Uri.EscapeDataString(Settings.Default.pos_id ?? string.Empty), UriKind.Absolute, out var address))
+            {
+                PluginContext.Log.Error("Неверный адрес сервиса ELSAVIA (ws_url): " + url);
+                return;
+            }
             Task.Run(() => KeepConnected(address));
         }
 

@@ -33,9 +33,10 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
             waits[requestId] = wait;
             Task.Delay(timeout).ContinueWith(_ =>
             {
-                // Only this wait is removed, in case the id was registered again meanwhile.
-                if (((ICollection<KeyValuePair<string, Wait>>)waits).Remove(new KeyValuePair<string, Wait>(requestId, wait)))
-                    wait.Completion.TrySetResult(false);
+                // Only this wait is removed, in case the id was registered again meanwhile. A wait
+                // that got its reply is already complete, and TrySetResult leaves it as it is.
+                ((ICollection<KeyValuePair<string, Wait>>)waits).Remove(new KeyValuePair<string, Wait>(requestId, wait));
+                wait.Completion.TrySetResult(false);
             });
             return wait.Completion.Task;
         }
