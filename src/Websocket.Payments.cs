@@ -14,24 +14,36 @@ namespace Brarovo.Front.Api.TallaRel
     public partial class Websocket
     {
         /// <summary>
-        /// An order that was split between cash registers, or deleted, is replaced by the order of
-        /// its split tree that matches the request (sum and items). A closed order is answered
-        /// here when this same payment closed it, and refused otherwise. response.data stays null
-        /// while the payment may go on.
+        /// A deleted order, or an open one that no longer holds the requested items, is replaced by
+        /// the order of its split tree that matches the request (sum and items). A closed order is
+        /// answered here when this same payment closed it, and refused otherwise. response.data
+        /// stays null while the payment may go on.
         /// </summary>
         private void ValidateOrderState(Body body, string requestId, Response response, IOperationService operations, bool isPayment, ref IOrder order)
         {
-            if (order.Status == OrderStatus.Deleted || ExternalDataHelper.FindSplitChildOrderIds(order.Id).Any())
+            // An open order that still holds every requested item pays for itself, as in
+            // FindProcessedSplitGroup. Items it lacks were moved to a part of it by an earlier
+            // request (a partial payment, a split between cash registers), so that part is
+            // looked for; when there is none, the order stays and the item check answers.
+            var requestedItems = SplitPaymentHelper.GetRequestedItems(body.items);
+            var itemsMovedAway = requestedItems.Any()
+                                 && SplitPaymentHelper.FindMissingItemIds(
+                                     order.Items.Where(x => !x.Deleted).Select(x => Helper.GetExternalItemId(x)),
+                                     requestedItems).Any();
+            if (order.Status == OrderStatus.Deleted || itemsMovedAway)
             {
                 var childOrder = ExternalDataHelper.GetChildOrder(order.Id, body);
-                if (childOrder == null)
+                if (childOrder == null && order.Status == OrderStatus.Deleted)
                 {
-                    PluginContext.Log.Warn($"Заказ {LogFormatHelper.Order(order)} разделён или удалён, подходящий заказ не найден");
-                    throw new RefundNeededException("Заказ разделён или удалён, оплачиваемый заказ не найден");
+                    PluginContext.Log.Warn($"Заказ {LogFormatHelper.Order(order)} удалён, подходящий заказ не найден");
+                    throw new RefundNeededException("Заказ удалён, оплачиваемый заказ не найден");
                 }
 
-                PluginContext.Log.Info($"Заказ {order.Id} разделён или удалён, оплачиваем заказ {LogFormatHelper.Order(childOrder)}");
-                order = childOrder;
+                if (childOrder != null && childOrder.Id != order.Id)
+                {
+                    PluginContext.Log.Info($"Заказ {order.Id} разделён или удалён, оплачиваем заказ {LogFormatHelper.Order(childOrder)}");
+                    order = childOrder;
+                }
             }
 
             if (order.Status != OrderStatus.Closed)
