@@ -83,14 +83,15 @@ namespace Brarovo.Front.Api.TallaRel
                     modifiers = productItem?.AssignedModifiers ?? Enumerable.Empty<IOrderModifierItem>();
                 }
 
+                // A modifier's amount is per unit of the line, so the line's amount multiplies it.
                 var itemModifiers = modifiers.Select(x => new Modifier
                 {
                     id = x.Id.ToString(),
                     name = x.Product.Name,
-                    quantity = x.Amount,
+                    quantity = x.Amount * item.Amount,
                     base_price = x.Price,
                     price = x.Price,
-                    result_sum = x.Price * x.Amount
+                    result_sum = x.Price * x.Amount * item.Amount
                 }).ToList();
 
                 items.Add(new Item

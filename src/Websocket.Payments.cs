@@ -80,6 +80,11 @@ namespace Brarovo.Front.Api.TallaRel
         /// </summary>
         private void ValidateOrderSum(decimal sum, decimal bonusToApply, ref IOrder order)
         {
+            // A closed order gets here only as a repeat ValidateOrderState has answered; its bonus
+            // is then a payment processed as discount, so the sums would no longer compare.
+            if (order.Status == OrderStatus.Closed)
+                return;
+
             var requestSum = sum + bonusToApply;
             var owedSum = order.ResultSum
                           - order.Payments.Where(x => x.IsPrepay).Sum(x => x.Sum)
