@@ -187,11 +187,22 @@ namespace Brarovo.Front.Api.TallaRel
         }
 
         /// <summary>
-        /// Adds the plug-in's payment for body.sum. Its service data (request id, INN and name of
-        /// the point of sale) is what a refund reads back later. Returns the order read again.
+        /// Sets the plug-in's payment for body.sum. Its service data (request id, INN and name of
+        /// the point of sale) is what a refund reads back later. A plug-in payment left only entered
+        /// by an earlier attempt that failed (New, not fiscalized) is replaced, so a retry doesn't
+        /// pay twice. Returns the order read again.
         /// </summary>
         private IOrder SetPayments(Request request, Body body, IOperationService operations, Guid orderId, string pointOfSaleName)
         {
+            foreach (var stale in operations.GetOrderById(orderId).Payments
+                         .Where(x => x.Type.Id == TallaRel.PaymentType.Id && !x.IsPrepay
+                                     && x.Status == PaymentItemStatus.New && !x.IsFiscalizedLocally)
+                         .ToList())
+            {
+                PluginContext.Log.Info($"Заменяем оплату ELSAVIA {LogFormatHelper.Payment(stale)} прошлой попытки в заказе {orderId}");
+                operations.DeletePaymentItem(stale, operations.GetOrderById(orderId), CredentialsHelper.GetCredentials());
+            }
+
             var elsaviaData = new ElsaviaData
             {
                 id = request.id,
