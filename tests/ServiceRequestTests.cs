@@ -8,12 +8,18 @@ using Xunit;
 namespace Brarovo.Front.Api.TallaRel.Tests
 {
     /// <summary>The run of the service-request tests: the stand-in keeps uploaded log archives in a temp folder.</summary>
-    public class ServiceRun : PluginRun
+    public class ServiceRun : PluginRun, IDisposable
     {
         public static readonly string LogsDir = Path.Combine(Path.GetTempPath(), "elsavia-logs-" + Guid.NewGuid().ToString("N"));
 
         public ServiceRun() : base(new[] { "--logs-dir", LogsDir })
         {
+        }
+
+        void IDisposable.Dispose()
+        {
+            Dispose();
+            Directory.Delete(LogsDir, true);
         }
     }
 
