@@ -1862,7 +1862,7 @@ namespace Brarovo.Front.Api.TallaRel
                                         try
                                         {
                                             var personSearch =
-                                                IikoCardApi.FindClient(checkInData.type.ToLower(), checkInData.identifier);
+                                                IikoCardApi.FindClient(checkInData.type, checkInData.identifier);
                                             if (personSearch != null)
                                             {
                                                 PluginContext.Log.Info("Client info: " + JsonConvert.SerializeObject(personSearch));

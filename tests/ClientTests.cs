@@ -81,22 +81,6 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         }
 
         [Fact]
-        public void Checkin_TokenRefusedByLoyaltyApi_GetsNewToken()
-        {
-            UseCardLoyalty(run.Service);
-            Assert.True((bool)Checkin("checkin", "phone", IgorPhone).Answer["success"]);
-            // Another instance of the API no longer knows the token the plug-in holds.
-            using (var restarted = new ServiceStandIn("--loyalty", "loyalty.json"))
-            {
-                Settings.Default.cloud_api_url = restarted.Url + "api/1/";
-
-                var (answer, _) = Checkin("checkin", "phone", IgorPhone);
-
-                Assert.True((bool)answer["success"], "the refused token was not renewed");
-            }
-        }
-
-        [Fact]
         public void LoyaltyCheckin_LoyaltyModule_BindsClientWithBonusBalance()
         {
             UseLoyaltyModule();

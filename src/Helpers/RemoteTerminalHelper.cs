@@ -17,7 +17,7 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
         /// Settings whose values are replaced by *** before a message is logged.
         /// </summary>
         private static readonly Regex SecretValues = new Regex(
-            "\"(token|pin|api_key|cloud_api_key|access_key_store|secret_key_store)\"\\s*:\\s*\"(?:[^\"\\\\]|\\\\.)*\"",
+            "\"(token|pin|api_key|cloud_api_key|access_key_store|secret_key_store)\"\\s*:\\s*(\"(?:[^\"\\\\]|\\\\.)*\"|[^,}\\]\\s]+)",
             RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
         /// <summary>
