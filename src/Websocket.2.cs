@@ -1352,6 +1352,8 @@ namespace Brarovo.Front.Api.TallaRel
                                                             if (!update_booking_status.TrySetResult(request.id, request.success, out var id))
                                                             {
                                                                 PluginContext.Log.Warn($"update_booking_status: ответ на запрос {request.id}, который уже не ждём (таймаут или перезапуск плагина)");
+                                                                Monitor.Exit(update_booking_status);
+                                                                Monitor.Exit(update_booking_status_sync);
                                                                 break;
                                                             }
 
@@ -1376,6 +1378,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                             Send(request_response_string);
 
                                                             Monitor.Exit(update_booking_status);
+                                                            Monitor.Exit(update_booking_status_sync);
                                                             break;
                                                         }
                                                         Monitor.Exit(update_booking_status_sync);

@@ -106,6 +106,17 @@ namespace Brarovo.Front.Api.TallaRel.Tests
             Assert.Equal(ReserveStatus.Closed, run.Till.GetReserveById(Guid.Parse(bookingId)).Status);
         }
 
+        /// <summary>The status waiter of every hold ends; an earlier hold's waiter leaves no lock behind.</summary>
+        [Fact]
+        public void HoldBooking_EveryHoldsStatusWaiterEnds()
+        {
+            var first = (string)Hold(MariaPhone, Table3, NextDay(), "12:00:00", 60)["id"];
+            var second = (string)Hold(MariaPhone, Table3, NextDay(), "12:00:00", 60)["id"];
+
+            foreach (var id in new[] { first, second })
+                Assert.True(SpinWait.SpinUntil(() => run.Till.Log.Lines.Any(x => x.Contains($"ответ на запрос {id}, который уже не ждём")), 5000), id);
+        }
+
         // ---- helpers
 
         /// <summary>A day of its own for each hold group, so holds of other tests never overlap.</summary>
