@@ -43,6 +43,22 @@ namespace Brarovo.Front.Api.TallaRel.Tests
             Assert.Equal(order.ReserveId, (Guid?)sent["data"]["booking_id"]);
         }
 
+        [Fact]
+        public void TillReturn_OfAnOrderPaidByTwoGuests_RefundsEachPaymentOnce()
+        {
+            var order = till.CreateOrder(Scene.Hall, Scene.Borsch, Scene.Steak);
+            till.AddPayment(order.Id, Scene.Elsavia, 1000, Scene.ElsaviaData("guest-1-" + order.Id));
+            till.AddPayment(order.Id, Scene.Elsavia, 840, Scene.ElsaviaData("guest-2-" + order.Id));
+            till.PayOrder(order, null, null);
+
+            Assert.True(till.ReturnOrderPayments(order.Id));
+
+            var refunds = service.Lines.Where(l => l.StartsWith("<< ")).Select(l => JObject.Parse(l.Substring(3)))
+                .Where(m => (string)m["method"] == "start_refund_order" && (Guid?)m["data"]["order_id"] == order.Id)
+                .Select(m => (string)m["data"]["elsavia_data"]["id"]);
+            Assert.Equal(new[] { "guest-1-" + order.Id, "guest-2-" + order.Id }, refunds.OrderBy(x => x));
+        }
+
         [Theory]
         [InlineData(false)]
         [InlineData(true)]
@@ -58,14 +74,16 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         }
 
         [Theory]
-        [InlineData(false, false, false, 1)]
-        [InlineData(false, true, true, 1)]
-        [InlineData(true, true, false, 0)]
-        public void ManualClose_OfAFiscalizedOrder_AsksTheCashierUnlessForbidden(bool forbidden, bool answer, bool closed, int popups)
+        [InlineData(true, false, false, false, 1)]
+        [InlineData(true, false, true, true, 1)]
+        [InlineData(true, true, true, false, 0)]
+        [InlineData(false, true, false, true, 0)]
+        public void ManualClose_OfAFiscalizedOrder_AsksTheCashierUnlessForbidden(bool fiscalized, bool forbidden, bool answer, bool closed, int popups)
         {
             var order = till.CreateOrder(Scene.Veranda, Scene.Borsch);
             till.AddPayment(order.Id, Scene.Elsavia, 390, Scene.ElsaviaData("manual-" + order.Id));
-            till.PrintFiscalChequeBeforePaymentOrder(order, true, null, null);
+            if (fiscalized)
+                till.PrintFiscalChequeBeforePaymentOrder(order, true, null, null);
             var shown = till.ViewManager.Popups.Count;
             Settings.Default.disable_manual_proceed_payment = forbidden;
             till.ViewManager.Handler = popup => answer;
@@ -80,7 +98,7 @@ namespace Brarovo.Front.Api.TallaRel.Tests
                 till.ShowMainScreen();
             }
 
-            Assert.Equal(closed ? OrderStatus.Closed : OrderStatus.Bill, order.Status);
+            Assert.Equal(closed, order.Status == OrderStatus.Closed);
             Assert.Equal(popups, till.ViewManager.Popups.Skip(shown).Count(p => p.Title == "Внимание!"));
         }
 
@@ -254,12 +272,21 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         public void PendingLink_IsWrittenIntoTheUnlockedOrder_AndLeavesTheFile()
         {
             var order = till.GetOrderById(Order);
-            Scene.WaitUntil(() => till.TryGetOrderExternalDataByKey(order, "elsaviaSplitPaymentData") != null);
+            try
+            {
+                Scene.WaitUntil(() => till.TryGetOrderExternalDataByKey(order, "elsaviaSplitPaymentData") != null);
 
-            var link = JsonConvert.DeserializeObject<ExternalData>(till.TryGetOrderExternalDataByKey(order, "elsaviaSplitPaymentData"));
-            Assert.Equal(Parent, link.MainOrderId);
-            Assert.True(link.SplitByCashRegisters);
-            Assert.DoesNotContain(Store.GetAll(), p => p.OrderId == Order);
+                var link = JsonConvert.DeserializeObject<ExternalData>(till.TryGetOrderExternalDataByKey(order, "elsaviaSplitPaymentData"));
+                Assert.Equal(Parent, link.MainOrderId);
+                Assert.True(link.SplitByCashRegisters);
+                Assert.DoesNotContain(Store.GetAll(), p => p.OrderId == Order);
+            }
+            finally
+            {
+                // Every run's till has this order: later runs must not meet the made-up parent.
+                Store.Remove(Order);
+                TallaRel.OrderExternalData.TryRemove(Order, out _);
+            }
         }
     }
 
@@ -275,6 +302,8 @@ namespace Brarovo.Front.Api.TallaRel.Tests
             var veranda = Guid.NewGuid();
             ((JArray)data["terminalsGroups"]).Add(JObject.FromObject(new { id = veranda, name = "Веранда", terminals = new[] { new { id = Guid.NewGuid(), name = "Касса веранды", main = true } } }));
             data["sections"][1]["terminalsGroupId"] = veranda;
+            var elsavia = data["paymentTypes"][2];
+            elsavia.Remove();
             var till = Till.FromJson(data.ToString());
             till.Install();
             Settings.Default.Reset();
@@ -284,6 +313,8 @@ namespace Brarovo.Front.Api.TallaRel.Tests
                 var plugin = new TallaRel();
 
                 Assert.Null(TallaRel.socket);
+                Assert.Null(TallaRel.PaymentType);
+                till.AddPaymentType(elsavia.ToObject<TillData.PaymentTypeData>());
                 Assert.Equal(Scene.Elsavia, TallaRel.PaymentType?.Id);
                 Assert.Equal(till.GetRestaurantSections()[0].Tables.Select(t => t.Id).OrderBy(x => x), TallaRel.tables.OrderBy(x => x));
                 Assert.Single(till.PaymentProcessors);
@@ -305,6 +336,7 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         public static readonly Guid Hall = new Guid("eb839134-ff30-4810-b678-9f87ac35a0a0");
         public static readonly Guid Veranda = new Guid("7e3dcdcf-842f-4305-9f13-a570674dd0e8");
         public static readonly Guid Borsch = new Guid("588e6ee8-4a5f-48fb-8090-8de849a47b01");
+        public static readonly Guid Steak = new Guid("cdf43df2-5f7c-4395-b24c-6a225a60815c");
         public static readonly Guid Lemonade = new Guid("87ca7e31-ef4a-49f8-beb1-1b609ddcfcc6");
         public static readonly Guid Cash = new Guid("3c631e0b-9da0-45ab-a713-ce22cb8b6298");
         public static readonly Guid Elsavia = new Guid("0b7f6a53-8d3e-4c61-9a2f-5e41c7d8b920");
