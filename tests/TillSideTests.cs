@@ -78,7 +78,7 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         [InlineData(true, false, true, true, 1)]
         [InlineData(true, true, true, false, 0)]
         [InlineData(false, true, false, true, 0)]
-        public void ManualClose_OfAFiscalizedOrder_AsksTheCashierUnlessForbidden(bool fiscalized, bool forbidden, bool answer, bool closed, int popups)
+        public void ManualClose_AsksTheCashierOnlyForAFiscalizedOrder_UnlessForbidden(bool fiscalized, bool forbidden, bool answer, bool closed, int popups)
         {
             var order = till.CreateOrder(Scene.Veranda, Scene.Borsch);
             till.AddPayment(order.Id, Scene.Elsavia, 390, Scene.ElsaviaData("manual-" + order.Id));
