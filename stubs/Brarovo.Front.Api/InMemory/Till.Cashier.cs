@@ -105,8 +105,9 @@ namespace Brarovo.Front.Api.InMemory
         }
 
         /// <summary>
-        /// The till's refund of an order: each confirmed payment whose type has a registered processor is returned
-        /// through it (ReturnPayment with the view manager, or ReturnPaymentSilently). False when cancelled or failed.
+        /// The till's refund of an order: the confirmed payments of each type that has a registered processor are
+        /// returned through it in one call for their total (ReturnPayment with the view manager, or
+        /// ReturnPaymentSilently). False when cancelled or failed.
         /// </summary>
         public bool ReturnOrderPayments(Guid orderId, bool silently = false)
         {
@@ -119,15 +120,18 @@ namespace Brarovo.Front.Api.InMemory
                     var o = FindOrder(orderId);
                     CheckNotLocked(o.Id, $"Order {o.Number}");
                     return (o, o.Payments.Where(p => p.Status == PaymentItemStatus.Confirmed)
-                        .Select(p => (Payment: p, Processor: ProcessorFor(p.Type))).Where(x => x.Processor != null).ToList());
+                        .GroupBy(p => p.Type.Id).Select(g => (Payments: g.ToList(), Processor: ProcessorFor(g.First().Type)))
+                        .Where(x => x.Processor != null).ToList());
                 });
-                foreach (var (payment, processor) in work)
+                foreach (var (payments, processor) in work)
                 {
+                    var payment = payments[0];
+                    var sum = payments.Sum(p => p.Sum);
                     if (silently)
-                        processor.ReturnPaymentSilently(payment.Sum, order.Id, payment.Type.Id, payment.Id, payment.PointOfSale, cashier, printer, context);
+                        processor.ReturnPaymentSilently(sum, order.Id, payment.Type.Id, payment.Id, payment.PointOfSale, cashier, printer, context);
                     else
-                        processor.ReturnPayment(payment.Sum, order.Id, payment.Type.Id, payment.Id, payment.PointOfSale, cashier, printer, ViewManager, context);
-                    Log.Info($"Till: payment {payment.Type.Name} {payment.Sum} of order {order.Number} returned by {processor.PaymentSystemName}");
+                        processor.ReturnPayment(sum, order.Id, payment.Type.Id, payment.Id, payment.PointOfSale, cashier, printer, ViewManager, context);
+                    Log.Info($"Till: payments {payment.Type.Name} {sum} of order {order.Number} returned by {processor.PaymentSystemName}");
                 }
             }
             catch (Exception ex)
