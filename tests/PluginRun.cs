@@ -30,7 +30,9 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         {
             Till = Till.FromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "restaurant.json"));
             Till.Install();
-            Settings.Default.Reset();
+            // Reset writes the settings file: not while a save of an earlier run's thread writes it.
+            lock (Settings.Default)
+                Settings.Default.Reset();
             Service = new ServiceStandIn(serviceArgs);
             Settings.Default["ws_url"] = Service.WebSocketUrl;
             Settings.Default.pos_inn.Add("Кухня|7701234567");
