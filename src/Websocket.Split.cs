@@ -142,19 +142,10 @@ namespace Brarovo.Front.Api.TallaRel
                         }
                         catch (Exception ex)
                         {
-                            // As in the single-order close: an externally processed payment keeps
-                            // its own error, a busy or refusing register is retried, anything else
-                            // needs a refund.
-                            var elsaviaPayment = operations.GetOrderById(childOrderId).Payments
-                                .FirstOrDefault(x => x.Type.Id == TallaRel.PaymentType.Id);
-                            if (elsaviaPayment != null && elsaviaPayment.IsProcessedExternally)
-                                throw;
                             ErrorLog.Write(ex);
-                            if (Helper.IsCashRegisterBusy(ex))
-                                throw new PaymentRetryLaterException(Helper.GetPaymentErrorMessage(ex));
-                            if (Helper.IsOrderPaymentRejected(ex))
-                                throw new PaymentRetryLaterException(Helper.PaymentRejectedByCashRegisterMessage);
-                            throw new RefundNeededException(Helper.GetPaymentErrorMessage(ex));
+                            if (IsElsaviaPaymentProcessedExternally(operations, childOrderId))
+                                throw;
+                            throw ChildPaymentError(ex);
                         }
                     }
                     else
@@ -260,15 +251,9 @@ namespace Brarovo.Front.Api.TallaRel
                     catch (Exception ex)
                     {
                         ErrorLog.Write(ex);
-                        var elsaviaPayment = operations.GetOrderById(childOrderId).Payments
-                            .FirstOrDefault(x => x.Type.Id == TallaRel.PaymentType.Id);
-                        if (elsaviaPayment != null && elsaviaPayment.IsProcessedExternally)
+                        if (IsElsaviaPaymentProcessedExternally(operations, childOrderId))
                             throw;
-                        if (Helper.IsCashRegisterBusy(ex))
-                            throw new PaymentRetryLaterException(Helper.GetPaymentErrorMessage(ex));
-                        if (Helper.IsOrderPaymentRejected(ex))
-                            throw new PaymentRetryLaterException(Helper.PaymentRejectedByCashRegisterMessage);
-                        throw new RefundNeededException(Helper.GetPaymentErrorMessage(ex));
+                        throw ChildPaymentError(ex);
                     }
                 }
                 else
@@ -285,6 +270,26 @@ namespace Brarovo.Front.Api.TallaRel
                 info = ""
             };
             return response.success;
+        }
+
+        private static bool IsElsaviaPaymentProcessedExternally(IOperationService operations, Guid orderId)
+        {
+            return operations.GetOrderById(orderId).Payments
+                .FirstOrDefault(x => x.Type.Id == TallaRel.PaymentType.Id)?.IsProcessedExternally ?? false;
+        }
+
+        /// <summary>
+        /// A child's failed close or cheque, as in the single-order paths: an externally processed
+        /// payment keeps its own error (checked by the caller), a busy or refusing register is
+        /// retried later, anything else needs a refund.
+        /// </summary>
+        private static Exception ChildPaymentError(Exception ex)
+        {
+            if (Helper.IsCashRegisterBusy(ex))
+                return new PaymentRetryLaterException(Helper.GetPaymentErrorMessage(ex));
+            if (Helper.IsOrderPaymentRejected(ex))
+                return new PaymentRetryLaterException(Helper.PaymentRejectedByCashRegisterMessage);
+            return new RefundNeededException(Helper.GetPaymentErrorMessage(ex));
         }
     }
 }
