@@ -76,7 +76,9 @@ namespace Brarovo.Front.Api.TallaRel
         /// discount, the need_pay of the cases before the bonus. A request up to that stays on the
         /// order: a smaller one is the partial payment. A larger one belongs to another open order
         /// of the same split tree, which then replaces the order; with none, the money has to go
-        /// back.
+        /// back. On an order fiscalized before payment the request's bonus is already such a
+        /// payment, entered by intent_pay_order, so the sum alone is compared, as
+        /// intent_pay_order's own check does.
         /// </summary>
         private void ValidateOrderSum(decimal sum, decimal bonusToApply, ref IOrder order)
         {
@@ -85,7 +87,7 @@ namespace Brarovo.Front.Api.TallaRel
             if (order.Status == OrderStatus.Closed)
                 return;
 
-            var requestSum = sum + bonusToApply;
+            var requestSum = order.IsFiscalizedBeforePayment ? sum : sum + bonusToApply;
             var owedSum = order.ResultSum
                           - order.Payments.Where(x => x.IsPrepay).Sum(x => x.Sum)
                           - order.Payments.Where(x => x.IsProcessedAsDiscount).Sum(x => x.Sum);
@@ -190,10 +192,17 @@ namespace Brarovo.Front.Api.TallaRel
         /// Sets the plug-in's payment for body.sum. Its service data (request id, INN and name of
         /// the point of sale) is what a refund reads back later. A plug-in payment left only entered
         /// by an earlier attempt that failed (New, not fiscalized) is replaced, so a retry doesn't
-        /// pay twice. Returns the order read again.
+        /// pay twice. The plug-in payment that intent_pay_order fiscalized before payment is kept as
+        /// the payment, and none is added. Returns the order read again.
         /// </summary>
         private IOrder SetPayments(Request request, Body body, IOperationService operations, Guid orderId, string pointOfSaleName)
         {
+            if (operations.GetOrderById(orderId).Payments.Any(x => x.Type.Id == TallaRel.PaymentType.Id && !x.IsPrepay && x.IsFiscalizedLocally))
+            {
+                PluginContext.Log.Info($"Оплата ELSAVIA заказа {orderId} уже фискализована до оплаты, новую не добавляем");
+                return operations.GetOrderById(orderId);
+            }
+
             foreach (var stale in operations.GetOrderById(orderId).Payments
                          .Where(x => x.Type.Id == TallaRel.PaymentType.Id && !x.IsPrepay
                                      && x.Status == PaymentItemStatus.New && !x.IsFiscalizedLocally)
@@ -221,7 +230,8 @@ namespace Brarovo.Front.Api.TallaRel
         /// is the order the request pays. Without such a type the answer is LoyaltyError and a
         /// PaymentActionFailedException stops the request before anything is closed: the outer
         /// catch keeps LoyaltyError for a request with bonuses, where RefundNeeded would
-        /// overwrite it.
+        /// overwrite it. A bonus that intent_pay_order wrote off on an order fiscalized before
+        /// payment is not written off again.
         /// </summary>
         private void SetLoyality(Response response, Body body, IOperationService operations, Guid orderId, IOrder order, decimal bonusToApply)
         {
@@ -233,6 +243,12 @@ namespace Brarovo.Front.Api.TallaRel
                 response.description = "Тип оплаты бонусами не настроен";
                 response.error_code = "LoyaltyError";
                 throw new PaymentActionFailedException("Тип оплаты бонусами не настроен");
+            }
+
+            if (order.IsFiscalizedBeforePayment && order.Payments.Any(x => x.Type.Id == loyaltyPaymentType.Id))
+            {
+                PluginContext.Log.Info($"Бонусы в заказе {order.Id} уже списаны до оплаты, повторно не списываем");
+                return;
             }
 
             var payment = operations.AddPaymentItem(bonusToApply, null, loyaltyPaymentType,

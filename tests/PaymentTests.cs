@@ -137,6 +137,38 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         }
 
         [Fact]
+        public void PayOrder_AfterIntentOnOneCashRegister_ClosesWithTheIntentsOnePayment()
+        {
+            var order = run.Till.CreateOrder(Table1, Borscht, Steak);
+            Assert.True((bool)run.Service.Request("intent_pay_order", new { order_id = order.Id, sum = 1840 })["success"]);
+
+            var answer = run.Service.Request("pay_order", new { order_id = order.Id, sum = 1840 });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            order = run.Till.GetOrderById(order.Id);
+            Assert.Equal(OrderStatus.Closed, order.Status);
+            Assert.Equal(new[] { "ELSAVIA 1840" }, order.Payments.Select(p => $"{p.Type.Name} {p.Sum:0}"));
+            Assert.Single(run.Till.Cheques, c => c.OrderId == order.Id);
+        }
+
+        /// <summary>pay_order closes the order with the payment and the bonus the intent entered, neither entered again.</summary>
+        [Theory]
+        [InlineData(true)]  // Веранда: the order fiscalized before payment is closed as it stands
+        [InlineData(false)] // Основной зал: the order goes through the payment steps again
+        public void PayOrder_AfterIntentWithBonuses_ClosesWithTheIntentsPayments(bool veranda)
+        {
+            var order = run.Till.CreateOrder(veranda ? Table10 : Table1, Borscht, Steak);
+            Assert.True((bool)run.Service.Request("intent_pay_order", new { order_id = order.Id, sum = 1340, bonus_to_apply = 500 })["success"]);
+
+            var answer = run.Service.Request("pay_order", new { order_id = order.Id, sum = 1340, bonus_to_apply = 500 });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            order = run.Till.GetOrderById(order.Id);
+            Assert.Equal(OrderStatus.Closed, order.Status);
+            Assert.Equal(new[] { "ELSAVIA 1340", "Бонусы 500" }, order.Payments.Select(p => $"{p.Type.Name} {p.Sum:0}"));
+        }
+
+        [Fact]
         public void PayOrder_ClosedCafeSession_AnswersCashRegisterSessionIsClosed()
         {
             var order = run.Till.CreateOrder(Table1, Borscht, Steak);
