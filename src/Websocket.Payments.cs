@@ -197,16 +197,15 @@ namespace Brarovo.Front.Api.TallaRel
         /// </summary>
         private IOrder SetPayments(Request request, Body body, IOperationService operations, Guid orderId, string pointOfSaleName)
         {
-            if (operations.GetOrderById(orderId).Payments.Any(x => x.Type.Id == TallaRel.PaymentType.Id && !x.IsPrepay && x.IsFiscalizedLocally))
+            var order = operations.GetOrderById(orderId);
+            var elsaviaPayments = order.Payments.Where(x => x.Type.Id == TallaRel.PaymentType.Id && !x.IsPrepay).ToList();
+            if (elsaviaPayments.Any(x => x.IsFiscalizedLocally))
             {
                 PluginContext.Log.Info($"Оплата ELSAVIA заказа {orderId} уже фискализована до оплаты, новую не добавляем");
-                return operations.GetOrderById(orderId);
+                return order;
             }
 
-            foreach (var stale in operations.GetOrderById(orderId).Payments
-                         .Where(x => x.Type.Id == TallaRel.PaymentType.Id && !x.IsPrepay
-                                     && x.Status == PaymentItemStatus.New && !x.IsFiscalizedLocally)
-                         .ToList())
+            foreach (var stale in elsaviaPayments.Where(x => x.Status == PaymentItemStatus.New))
             {
                 PluginContext.Log.Info($"Заменяем оплату ELSAVIA {LogFormatHelper.Payment(stale)} прошлой попытки в заказе {orderId}");
                 operations.DeletePaymentItem(stale, operations.GetOrderById(orderId), CredentialsHelper.GetCredentials());
