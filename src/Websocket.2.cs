@@ -378,9 +378,9 @@ namespace Brarovo.Front.Api.TallaRel
                                     DateTime utcNow = DateTime.UtcNow;
                                     DateTime? timestamp = pingData.timestamp;
                                     DateTime utcTime = DateTime.UtcNow;
-                                    TimeSpan? timeUpdated = timestamp.HasValue ? timestamp.Value - utcTime : (TimeSpan?)null;
+                                    TimeSpan? timeUpdated = timestamp.HasValue ? utcTime - timestamp.Value : (TimeSpan?)null;
                                     TimeSpan valueOrDefault = timeUpdated.GetValueOrDefault();
-                                    int milliseconds = valueOrDefault.Milliseconds;
+                                    long milliseconds = (long)valueOrDefault.TotalMilliseconds;
                                     response.data = new
                                     {
                                         original_timestamp = pingData.timestamp,
@@ -2131,25 +2131,33 @@ namespace Brarovo.Front.Api.TallaRel
                                 {
                                     // Only one upload runs at a time: a run younger than 10
                                     // minutes gets TIMEOUT. An older run is treated as hung and a
-                                    // new upload starts. The old task is not cancelled here.
-                                    if (_stopwatch.IsRunning && _stopwatch.Elapsed < TimeSpan.FromMinutes(10))
+                                    // new upload starts. The old task is not cancelled here. The
+                                    // check and the restart are one step under the lock: handle
+                                    // runs each message on its own thread, so two get_logs that
+                                    // come together must not both start.
+                                    object thisLogsRun;
+                                    lock (_stopwatch)
                                     {
-                                        response.error_code = "TIMEOUT";
-                                        response.success = false;
-                                        response.description = "Логи уже отправляются. Повторите попытку позже.";
-                                        response.data = new { };
-                                        break;
-                                    }
+                                        if (_stopwatch.IsRunning && _stopwatch.Elapsed < TimeSpan.FromMinutes(10))
+                                        {
+                                            response.error_code = "TIMEOUT";
+                                            response.success = false;
+                                            response.description = "Логи уже отправляются. Повторите попытку позже.";
+                                            response.data = new { };
+                                            break;
+                                        }
 
-                                    if (_stopwatch.IsRunning)
-                                    {
-                                        PluginContext.Log.Warn($"get_logs: предыдущая выгрузка идёт {_stopwatch.Elapsed}, считаем её зависшей и начинаем новую");
-                                    }
+                                        if (_stopwatch.IsRunning)
+                                        {
+                                            PluginContext.Log.Warn($"get_logs: предыдущая выгрузка идёт {_stopwatch.Elapsed}, считаем её зависшей и начинаем новую");
+                                        }
 
-                                    // The stopwatch is the only marker of a running upload. The
-                                    // background task's finally stops it and clears logsToken,
-                                    // which also ends any block wait still running.
-                                    _stopwatch.Restart();
+                                        // The stopwatch is the only marker of a running upload. The
+                                        // finally of the latest run's background task stops it and
+                                        // clears logsToken, which also ends any block wait still running.
+                                        _stopwatch.Restart();
+                                        thisLogsRun = logsRun = new object();
+                                    }
 
                                     // pos_id is copied onto the request because the background
                                     // task sees only logsRequest. It uses pos_id in the archive
@@ -2303,14 +2311,14 @@ namespace Brarovo.Front.Api.TallaRel
                                                 // used only when need_blocks is -1.
                                                 const int blockSize = 16 * 1024 * 1024;
 
-                                                FileStream inFile = File.OpenRead(zipPath);
+                                                using FileStream inFile = File.OpenRead(zipPath);
                                                 var blocks = PluginSettings.Default.need_blocks;
                                                 if (blocks == -1)
                                                 {
                                                     var div = inFile.Length / blockSize;
                                                     var rem = inFile.Length % blockSize > 0;
                                                     var blockCount = (int)(div + (rem ? 1 : 0));
-                                                    blocks = Math.Max(Math.Min(blockCount, 2), 5);
+                                                    blocks = Math.Min(Math.Max(blockCount, 2), 5);
                                                 }
 
                                                 // One random id is shared by every block of this
@@ -2336,7 +2344,9 @@ namespace Brarovo.Front.Api.TallaRel
 
                                                     byte[] b = new byte[left];
                                                     PluginContext.Log.Info($"Read logs block {block}");
-                                                    inFile.Read(b, 0, b.Length);
+                                                    // The last block, or a short read, carries only the bytes read.
+                                                    var read = inFile.Read(b, 0, b.Length);
+                                                    if (read < b.Length) Array.Resize(ref b, read);
                                                     // Newtonsoft writes a byte[] as a base64 JSON
                                                     // string. The logs field is therefore base64 of the
                                                     // gzipped JSON string, which itself holds the block
@@ -2516,10 +2526,17 @@ namespace Brarovo.Front.Api.TallaRel
                                         finally
                                         {
                                             // This finally runs on every exit, including the early
-                                            // returns. The stopwatch is stopped, so the next
-                                            // get_logs is accepted at once.
-                                            if (_stopwatch.IsRunning) _stopwatch.Stop();
-                                            logsToken.Clear();
+                                            // returns. Unless a newer run has started since, the
+                                            // stopwatch is stopped, so the next get_logs is accepted
+                                            // at once.
+                                            lock (_stopwatch)
+                                            {
+                                                if (logsRun == thisLogsRun)
+                                                {
+                                                    if (_stopwatch.IsRunning) _stopwatch.Stop();
+                                                    logsToken.Clear();
+                                                }
+                                            }
                                         }
                                     });
                                     break;

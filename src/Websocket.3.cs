@@ -33,6 +33,9 @@ namespace Brarovo.Front.Api.TallaRel
             if (reserve.Order != null && reserve.Order.Payments.Count != 0)
                 return;
 
+            // Set once the till has cancelled the reserve, so a retry that finds the reserve closed by
+            // this method still tells the service and drops the cached entry.
+            var cancelledInTill = false;
             while (true)
             {
                 try
@@ -40,7 +43,7 @@ namespace Brarovo.Front.Api.TallaRel
                     // Re-reads on every attempt so a reserve closed or paid during a retry wait is
                     // left alone.
                     reserve = PluginContext.Operations.GetReserveById(reserve.Id);
-                    if (reserve.Status == ReserveStatus.Closed)
+                    if (reserve.Status == ReserveStatus.Closed && !cancelledInTill)
                         break;
                     if ((reserve.Order?.WasPrepaid ?? false) || reserve.Order?.Payments.Count > 0)
                         break;
@@ -49,8 +52,10 @@ namespace Brarovo.Front.Api.TallaRel
                         new JsonSerializerSettings { ReferenceLoopHandling = ReferenceLoopHandling.Ignore }));
                     // The reserve is cancelled in the till first, then the service is told, then
                     // the cached entry is dropped.
-                    PluginContext.Operations.CancelReserve(reserve, ReserveCancelReason.ClientRefused,
-                        CredentialsHelper.GetCredentials(null, false));
+                    if (!cancelledInTill)
+                        PluginContext.Operations.CancelReserve(reserve, ReserveCancelReason.ClientRefused,
+                            CredentialsHelper.GetCredentials(null, false));
+                    cancelledInTill = true;
                     CancelReserve(reserve.Id, "Истекло время ожидания");
                     CashHelper.RemoveReserve(reserve.Id);
                 }

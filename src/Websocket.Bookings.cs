@@ -149,19 +149,23 @@ namespace Brarovo.Front.Api.TallaRel
                         response.description = $"{body.email} не прошел валидацию, проверьте корректность введенных данных";
                     }
 
-                    // The first customer on the order takes priority over the reserve's client.
+                    // The first customer on the order takes priority over the reserve's client. With
+                    // neither, no client gets the e-mail.
                     var clientId = reserve.Client?.Id;
                     if (order.CustomerIds.FirstOrDefault() != default(Guid))
                         clientId = order.CustomerIds.FirstOrDefault();
-                    var client = PluginContext.Operations.GetClientById(clientId.Value);
-                    var emails = client.Emails.Select(x => new EmailDto { EmailValue = x.Value, IsMain = x.IsMain }).ToList();
-                    PluginContext.Log.Info($"confirm_prepayment: у клиента {client.Id} почта {string.Join(", ", emails.Select(x => x.EmailValue))}");
-                    // A new e-mail replaces the client's list with this one address marked as main. An
-                    // e-mail already on the list leaves the client unchanged.
-                    if (!emails.Any(x => x.EmailValue == body.email))
+                    if (clientId != null)
                     {
-                        PluginContext.Operations.ChangeClientEmails(new List<EmailDto> { new EmailDto { EmailValue = body.email, IsMain = true } }, client, CredentialsHelper.GetCredentials());
-                        PluginContext.Log.Info("confirm_prepayment: почта клиента заменена");
+                        var client = PluginContext.Operations.GetClientById(clientId.Value);
+                        var emails = client.Emails.Select(x => new EmailDto { EmailValue = x.Value, IsMain = x.IsMain }).ToList();
+                        PluginContext.Log.Info($"confirm_prepayment: у клиента {client.Id} почта {string.Join(", ", emails.Select(x => x.EmailValue))}");
+                        // A new e-mail replaces the client's list with this one address marked as main. An
+                        // e-mail already on the list leaves the client unchanged.
+                        if (!emails.Any(x => x.EmailValue == body.email))
+                        {
+                            PluginContext.Operations.ChangeClientEmails(new List<EmailDto> { new EmailDto { EmailValue = body.email, IsMain = true } }, client, CredentialsHelper.GetCredentials());
+                            PluginContext.Log.Info("confirm_prepayment: почта клиента заменена");
+                        }
                     }
                 }
 

@@ -43,6 +43,12 @@ namespace Brarovo.Front.Api.TallaRel
         private readonly ExpiringGuidMap logsToken;
 
         /// <summary>
+        /// Marks the latest get_logs upload, under the lock of _stopwatch: only its task stops _stopwatch and
+        /// clears logsToken at its end.
+        /// </summary>
+        private object logsRun;
+
+        /// <summary>
         /// The current connection. Null until the first connect succeeds; after a drop it keeps the
         /// closed socket until a new one is connected, so readers of ws.State never see null again.
         /// </summary>

@@ -27,6 +27,9 @@ public partial class Websocket : IDisposable
 				// Blocks this thread for the whole hold time before the first check.
 				Thread.Sleep(Settings.Default.booking_timeout);
 				int attempt = 1;
+				// Set once the till has cancelled the reserve, so a retry that finds the reserve closed by
+				// this thread still tells the service and drops the cached entry.
+				bool cancelledInTill = false;
 				while (true)
 				{
 					try
@@ -37,7 +40,7 @@ public partial class Websocket : IDisposable
 							PluginContext.Log.Info($"hold_booking: бронь {reserveId} удалена, автоотмена не нужна");
 							break;
 						}
-						if (bookingReserve.Status == ReserveStatus.Closed)
+						if (bookingReserve.Status == ReserveStatus.Closed && !cancelledInTill)
 						{
 							break;
 						}
@@ -48,7 +51,9 @@ public partial class Websocket : IDisposable
 							break;
 						}
 						PluginContext.Log.Info("Cancel reserve: " + LogFormatHelper.Reserve(bookingReserve));
-						PluginContext.Operations.CancelReserve(bookingReserve, ReserveCancelReason.ClientRefused, CredentialsHelper.GetCredentials());
+						if (!cancelledInTill)
+							PluginContext.Operations.CancelReserve(bookingReserve, ReserveCancelReason.ClientRefused, CredentialsHelper.GetCredentials());
+						cancelledInTill = true;
 						zg.yq.CancelReserve(((IEntity)bookingReserve).Id, "Истекло время ожидания");
 						CashHelper.RemoveReserve(((IEntity)bookingReserve).Id);
 						break;

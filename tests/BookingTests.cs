@@ -84,6 +84,22 @@ namespace Brarovo.Front.Api.TallaRel.Tests
             Assert.Contains(run.Till.Messages, m => m.Kind == TillMessageKind.Notification && m.Text.Contains($"Заказ {order.Number} - Внесена частичная оплата 1000"));
         }
 
+        /// <summary>A banquet the till made, with an order but no client: the e-mail goes on the cheque alone.</summary>
+        [Fact]
+        public void ConfirmPrepayment_WithEmailOnABanquetWithoutClient_PutsThePrepayment()
+        {
+            var session = run.Till.CreateEditSession();
+            var stub = session.CreateBanquet(NextDay().AddHours(13), "банкет", null, new[] { run.Till.GetTableById(Table4) });
+            var reserve = run.Till.SubmitChanges(session, null).Get(stub);
+            var order = run.Till.CreateOrder(Table4, Example.Borscht);
+            run.Till.BindReserveToOrder(reserve, order, null);
+
+            var answer = run.Service.Request("confirm_prepayment", new { booking_id = reserve.Id, prepayment_amount = 300, inn = "7701234567", email = "guest@example.org" });
+
+            Assert.True((bool)answer["success"], answer.ToString());
+            Assert.True(run.Till.GetOrderById(order.Id).WasPrepaid);
+        }
+
         [Fact]
         public void ConfirmPrepayment_UnknownBooking_AnswersBanquetNotFound()
         {

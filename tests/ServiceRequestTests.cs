@@ -147,7 +147,7 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         [Fact]
         public void GetLogs_SendsArchiveInBlocksThenFinalMessage()
         {
-            Settings.Default.need_blocks = 2;
+            Settings.Default.need_blocks = 3;
             using (var folder = new TillDataFolder())
             {
                 var id = Guid.NewGuid().ToString();
@@ -158,11 +158,14 @@ namespace Brarovo.Front.Api.TallaRel.Tests
                 Assert.True((bool)final["success"]);
                 var blocks = run.Service.Lines.Where(x => x.StartsWith("<< ") && x.Contains("\"r-" + id + "\""))
                     .Select(x => JObject.Parse(x.Substring(3))["data"]?["part"]).Where(x => x != null).ToList();
-                Assert.Equal(new[] { 0, 1 }, blocks.Select(x => (int)x["index"]));
+                Assert.Equal(new[] { 0, 1, 2 }, blocks.Select(x => (int)x["index"]));
                 var path = Path.Combine(ServiceRun.LogsDir, (int)blocks[0]["id"] + ".zip");
                 // The stand-in opened the reassembled archive as a zip; its central directory names the files.
                 Assert.EndsWith("entries)", run.Service.WaitLine(x => x.StartsWith("logs saved " + path)));
-                var names = System.Text.Encoding.UTF8.GetString(File.ReadAllBytes(path));
+                var bytes = File.ReadAllBytes(path);
+                // The archive ends with its end-of-central-directory record, unpadded by the last block.
+                Assert.Equal(0x06054b50, BitConverter.ToInt32(bytes, bytes.Length - 22));
+                var names = System.Text.Encoding.UTF8.GetString(bytes);
                 Assert.Contains("logs/" + folder.LogName, names);
                 Assert.Contains("front.log", names);
                 Assert.Contains("terminal.txt", names);

@@ -217,7 +217,7 @@ namespace ElsaviaService
                 uploads.Remove(partId);
             }
 
-            byte[] zip = CutPadding(blocks.SelectMany(b => b).ToArray());
+            byte[] zip = blocks.SelectMany(b => b).ToArray();
             string path = Path.Combine(logsDir, partId + ".zip");
             File.WriteAllBytes(path, zip);
             try
@@ -229,28 +229,6 @@ namespace ElsaviaService
             {
                 Program.Out("logs saved " + path + " (not a zip: " + ex.Message + ")");
             }
-        }
-
-        /// <summary>
-        /// Drops the zero bytes the last block was padded with, if they follow the zip's end record.
-        /// </summary>
-        private static byte[] CutPadding(byte[] zip)
-        {
-            for (int i = zip.Length - 22; i >= 0; i--)
-            {
-                if (zip[i] != 0x50 || zip[i + 1] != 0x4b || zip[i + 2] != 0x05 || zip[i + 3] != 0x06)
-                    continue;
-                int end = i + 22 + (zip[i + 20] | zip[i + 21] << 8);
-                if (end > zip.Length)
-                    continue;
-                for (int j = end; j < zip.Length; j++)
-                {
-                    if (zip[j] != 0)
-                        return zip;
-                }
-                return zip.AsSpan(0, end).ToArray();
-            }
-            return zip;
         }
     }
 }
