@@ -159,9 +159,10 @@ namespace Brarovo.Front.Api.TallaRel
                                         }
 
                                         // The point of sale name wins over the name in the stored
-                                        // data. An exception here ends the loop, so later payments
-                                        // get no refund request.
-                                        TallaRel.socket.ReturnPayment(order.Id, elsaviaPayment.Sum, elsaviaPayment.PointOfSale?.Name ?? _elsaviaData.name, _elsaviaData, chequeTask.CashierId, chequeTask.CashierName, viewManager);
+                                        // data; with neither, the name is null. An exception from
+                                        // ReturnPayment ends the loop, so later payments get no
+                                        // refund request.
+                                        TallaRel.socket.ReturnPayment(order.Id, elsaviaPayment.Sum, elsaviaPayment.PointOfSale?.Name ?? _elsaviaData?.name, _elsaviaData, chequeTask.CashierId, chequeTask.CashierName, viewManager);
                                     }
                                 }
 

@@ -30,7 +30,7 @@ namespace Brarovo.Front.Api.TallaRel.Clients
 
                 });
                 PluginContext.Log.Info(body);
-                var client = new WebClient { Encoding = Encoding.UTF8, Headers = { { "Content-Type", "application/json" } } };
+                using var client = new WebClient { Encoding = Encoding.UTF8, Headers = { { "Content-Type", "application/json" } } };
                 // The path is appended after a slash, so customer_qr_url is expected without a
                 // trailing one.
                 client.UploadString($"{Properties.Settings.Default.customer_qr_url}/api/qr/show", body);
@@ -54,7 +54,7 @@ namespace Brarovo.Front.Api.TallaRel.Clients
                     }
                 });
                 PluginContext.Log.Info(body);
-                var client = new WebClient { Headers = { { "Content-Type", "application/json" } } };
+                using var client = new WebClient { Headers = { { "Content-Type", "application/json" } } };
                 client.UploadString($"{Properties.Settings.Default.customer_qr_url}/api/qr/hide", body);
             }
             catch (Exception e)

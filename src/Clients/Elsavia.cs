@@ -61,11 +61,13 @@ namespace Brarovo.Front.Api.TallaRel.Clients
             catch (WebException ex)
             {
                 PluginContext.Log.Error(ex.ToString());
-                var webResponse = ex.Response?.GetResponseStream();
+                using var errorResponse = ex.Response;
+                var webResponse = errorResponse?.GetResponseStream();
 
                 if (webResponse != null)
                 {
-                    error = new StreamReader(webResponse).ReadToEnd();
+                    using var reader = new StreamReader(webResponse);
+                    error = reader.ReadToEnd();
                     PluginContext.Log.Error(error);
                     // Only bodies starting with '{' are parsed as JSON; without errorCode the raw
                     // body is kept.
@@ -114,10 +116,12 @@ namespace Brarovo.Front.Api.TallaRel.Clients
             catch (WebException ex)
             {
                 PluginContext.Log.Error(ex.ToString());
-                var webResponse = ex.Response?.GetResponseStream();
+                using var errorResponse = ex.Response;
+                var webResponse = errorResponse?.GetResponseStream();
                 if (webResponse != null)
                 {
-                    error = new StreamReader(webResponse).ReadToEnd();
+                    using var reader = new StreamReader(webResponse);
+                    error = reader.ReadToEnd();
                     PluginContext.Log.Error(error);
                     if (error.StartsWith("{"))
                     {

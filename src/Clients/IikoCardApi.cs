@@ -141,11 +141,13 @@ namespace Brarovo.Front.Api.TallaRel.Clients
             {
                 // An HTTP error body becomes the error text without any on-screen message. Only
                 // failures with no response show an error message to the user.
-                var stream = e.Response?.GetResponseStream();
+                using var errorResponse = e.Response;
+                var stream = errorResponse?.GetResponseStream();
 
                 if (stream != null)
                 {
-                    var errorText = new StreamReader(stream).ReadToEnd();
+                    using var reader = new StreamReader(stream);
+                    var errorText = reader.ReadToEnd();
                     PluginContext.Log.Info(errorText);
                     error = errorText;
                     return null;

@@ -154,7 +154,7 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
                 PluginContext.Log.Info($"Нашли для {orderId} родителя {parentId}");
                 var forchain = TallaRel.OrderExternalData.FirstOrDefault(kvp =>
                     kvp.Value.SplittedOrdersIds.Contains(parentId) || kvp.Value.ChildOrders.Contains(parentId));
-                if (!forchain.Equals(default(KeyValuePair<Guid, ExternalData>)))
+                if (!forchain.Equals(default(KeyValuePair<Guid, ExternalData>)) && forchain.Value?.MainOrderId != Guid.Empty)
                 {
                     PluginContext.Log.Info($"Нашли для РОДИТЕЛЯ {parentId} родиителя {orderExternalData.Value?.MainOrderId}");
                     return forchain.Value?.MainOrderId ?? parentId;
@@ -189,6 +189,7 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
                             foreach (var o in kvp.Value.SplittedOrdersIds)
                             {
                                 childOrder = PluginContext.Operations.TryGetOrderById(o);
+                                if (childOrder == null) continue;
                                 var order = CheckOrder(data, childOrder);
                                 if (order != null)
                                 {
@@ -260,7 +261,7 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
             try
             {
                 var kvps = TallaRel.OrderExternalData.Where(kvp => kvp.Value?.MainOrderId == orderId).ToList();
-                if (TallaRel.OrderExternalData.TryGetValue(orderId.Value, out var extData))
+                if (orderId.HasValue && TallaRel.OrderExternalData.TryGetValue(orderId.Value, out var extData))
                 {
                     PluginContext.Log.Info($"Заказ {orderId} был разбит ранее на {string.Join(",", extData.SplittedOrdersIds)}");
                 }

@@ -32,14 +32,14 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
 
             if (Settings.Default.qr_display_type == 2)
             {
-                var qrGenerator = new QRCodeGenerator();
+                using var qrGenerator = new QRCodeGenerator();
                 // ECC level Q keeps the code readable with roughly a quarter of it damaged or
                 // covered.
-                var qrCodeData = qrGenerator.CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q);
-                var qrCode = new QRCode(qrCodeData);
+                using var qrCodeData = qrGenerator.CreateQrCode(qr, QRCodeGenerator.ECCLevel.Q);
+                using var qrCode = new QRCode(qrCodeData);
                 // Each module becomes a 20-pixel square, so the image side is 20 times the module
                 // count, quiet zone included.
-                var qrCodeImage = qrCode.GetGraphic(20);
+                using var qrCodeImage = qrCode.GetGraphic(20);
 
                 MemoryStream stream = new MemoryStream();
                 // GIF matches the data:image/gif prefix that CustomerQr.Show puts in front of

@@ -301,14 +301,14 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
 
             if (Settings.Default.qr_display_type == 2)
             {
-                var gen = new QRCoder.QRCodeGenerator();
-                var qrImg = gen.CreateQrCode(qr, QRCoder.QRCodeGenerator.ECCLevel.Q);
-                var qrCode = new QRCoder.QRCode(qrImg);
+                using var gen = new QRCoder.QRCodeGenerator();
+                using var qrImg = gen.CreateQrCode(qr, QRCoder.QRCodeGenerator.ECCLevel.Q);
+                using var qrCode = new QRCoder.QRCode(qrImg);
                 var ms = new MemoryStream();
 
                 // 20 pixels per module. ECC level Q lets a code with about a quarter of it damaged
                 // still be read. The image is passed on as GIF bytes.
-                Bitmap qrCodeImage = qrCode.GetGraphic(20);
+                using Bitmap qrCodeImage = qrCode.GetGraphic(20);
                 qrCodeImage.Save(ms, System.Drawing.Imaging.ImageFormat.Gif);
                 var gifBytes = ms.ToArray();
                 CustomerQr.Show(Settings.Default.before_qr_text, sum, gifBytes);

@@ -19,14 +19,15 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
                 return string.Empty;
             }
 
-            // Drops any leading plus first so a "+7" number and a bare "7" number end up
-            // identical.
-            phone = phone.TrimStart('+');
-
+            // Only a number written without a plus gets its leading 8 replaced by 7, so "+86..."
+            // keeps its country code.
             if (phone.StartsWith("8"))
             {
                 phone = "7" + phone.Substring(1);
             }
+
+            // Drops any leading plus so a "+7" number and a bare "7" number end up identical.
+            phone = phone.TrimStart('+');
 
             phone = phone.Replace(" ", "").Replace("(", "").Replace(")", "").Replace("-", "");
 

@@ -3,23 +3,21 @@ using System;
 namespace Brarovo.Front.Api.TallaRel.Helpers
 {
     /// <summary>
-    /// Helper class to read settings with fallback defaults
+    /// Helper class to read settings, some with fallback defaults
     /// </summary>
     public static class SettingsSecretWrapper
     {
         /// <summary>
-        /// Each getter returns its stored setting, or the matching constant below when the setting
-        /// is null, empty or whitespace only.
+        /// Token, CloudApiKey and SecretKeyStore return their stored setting, or the matching constant below
+        /// when the setting is null, empty or whitespace only; Pin and AccessKeyStore return theirs as stored.
         /// </summary>
-        internal const string DefaultPin = "12344321";
         internal const string DefaultToken = "<TOKEN_PLACEHOLDER>";
         internal const string DefaultCloudApiKey = "<CLOUD_API_KEY_PLACEHOLDER>";
-        internal const string DefaultAccessKeyStore = "admin";
         internal const string DefaultSecretKeyStore = "<SECRET_KEY_PLACEHOLDER>";
 
         public static string Pin
         {
-            get => WithDefault(Properties.Settings.Default.pin, DefaultPin);
+            get => Properties.Settings.Default.pin;
         }
 
         public static string Token
@@ -34,7 +32,7 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
 
         public static string AccessKeyStore
         {
-            get => WithDefault(Properties.Settings.Default.access_key_store, DefaultAccessKeyStore);
+            get => Properties.Settings.Default.access_key_store;
         }
 
         public static string SecretKeyStore

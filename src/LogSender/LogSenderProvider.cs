@@ -369,10 +369,9 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
                     if (TryGetLogFilePath(files, prefix, $"{API_LOG_NAME}{extension}", extension, out var apiLogFilePath))
                         yield return (apiLogFilePath, isOldFile);
 
-                // No prefix here, so for a past day the date is not checked and the newest file
-                // containing error.zip is taken.
+                // With the prefix, a past day takes the newest file of that day containing error.zip.
                 if (logType.HasFlag(LogRequestTypes.Error))
-                    if (TryGetLogFilePath(files, null, $"{ERROR_LOG_NAME}{extension}", extension, out var errorLogFilePath))
+                    if (TryGetLogFilePath(files, prefix, $"{ERROR_LOG_NAME}{extension}", extension, out var errorLogFilePath))
                         yield return (errorLogFilePath, isOldFile);
             }
         }
