@@ -193,10 +193,11 @@ namespace Brarovo.Front.Api.TallaRel
                             }
                             catch (Exception ex)
                             {
-                                // On failure, success stays true while error_code and description
-                                // are set to empty strings.
+                                // A failure is reported with success false, while error_code and
+                                // description are set to empty strings.
                                 PluginContext.Log.Error(ex.ToString());
                                 response.error_code = "";
+                                response.success = false;
                                 response.description = "";
                             }
 
@@ -276,10 +277,11 @@ namespace Brarovo.Front.Api.TallaRel
                                 mustAddHash = false;
                                 response.description = "pong";
                                 // The reply carries the request timestamp and the current UTC time
-                                // in round-trip "o" format.
+                                // in round-trip "o" format. The latency is the whole time since
+                                // the request timestamp; without a timestamp it is left out.
                                 var now = DateTime.UtcNow;
-                                TimeSpan delta = (body.timestamp - DateTime.UtcNow).Value;
-                                var udelta = delta.Milliseconds;
+                                TimeSpan? delta = now - body.timestamp;
+                                var udelta = (int?)delta?.TotalMilliseconds;
                                 response.data = new { request_ts = body.timestamp, server_time = now.ToString("o"), latency_estimated_ms = udelta, status = "healthy" };
 
                                 break;
@@ -878,6 +880,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             PluginContext.Log.Error("Не удалось фискализировать заказ" + ex.Message);
                                             if (ex.Message.Contains("Cafe session is closed"))
                                             {
+                                                mustAddHash = false;
                                                 response.success = false;
                                                 response.error_code = "CashRegisterSessionIsClosed";
                                                 needToReport = true;
@@ -1312,6 +1315,9 @@ namespace Brarovo.Front.Api.TallaRel
                                                         needToReport = true;
                                                         return;
                                                     }
+                                                    // Any other violation left the order open; it is
+                                                    // answered by the pay_order catch below.
+                                                    throw;
                                                 }
                                                 catch (Exception ex)
                                                 {
@@ -1333,11 +1339,11 @@ namespace Brarovo.Front.Api.TallaRel
                                         {
                                             PluginContext.Log.Info("Skip PayOrder " + order.Number);
                                         }
-                                        // check.PointOfSale must be present here, because its name
-                                        // is read without a null check.
+                                        // The order may already be paid here, so a split check
+                                        // without a point of sale only leaves the name out.
                                         response.data = new
                                         {
-                                            orders = new List<Order>() { ConvertToOrder(PluginContext.Operations.GetOrderById(order.Id), check.PointOfSale.Name, null, isBeingPaid: true) }
+                                            orders = new List<Order>() { ConvertToOrder(PluginContext.Operations.GetOrderById(order.Id), check.PointOfSale?.Name, null, isBeingPaid: true) }
                                         };
                                     }
                                     break;
@@ -1403,6 +1409,9 @@ namespace Brarovo.Front.Api.TallaRel
 
                         case "confirm_prepayment":
                             {
+                                // Only a prepayment that went through is cached, so every other
+                                // outcome is processed again on a retry with the same id.
+                                mustAddHash = false;
                                 try
                                 {
                                     if (TallaRel.PaymentType == null)
@@ -1466,8 +1475,8 @@ namespace Brarovo.Front.Api.TallaRel
                                         PluginContext.Log.Info(string.Format("reserve.Client?.Id {0}", reserve.Client?.Id));
                                         var customerIds = order.CustomerIds.FirstOrDefault();
                                         // The first customer on the order takes priority over the
-                                        // reserve's client. clientId must be non-null for the
-                                        // lookup below.
+                                        // reserve's client. With neither, the email is bound to no
+                                        // client and the prepayment still goes ahead.
                                         if (customerIds != default(Guid))
                                         {
                                             PluginContext.Log.Info("customerIds: " + string.Join(",", order.CustomerIds));
@@ -1476,22 +1485,25 @@ namespace Brarovo.Front.Api.TallaRel
                                         }
 
                                         PluginContext.Log.Info("iiko_card_loyalty " + Settings.Default.iiko_card_loyalty + " почта " + body.email);
-                                        var client = PluginContext.Operations.GetClientById(clientId.Value);
+                                        if (clientId != null)
+                                        {
+                                            var client = PluginContext.Operations.GetClientById(clientId.Value);
 
-                                        var dt = client.Emails.Select(x => new EmailDto() { EmailValue = x.Value, IsMain = x.IsMain }).ToList();
-                                        PluginContext.Log.Info($"Уже заполнены {string.Join(" ,", dt.Select(x => x.EmailValue).ToList())} ");
-                                        // If the email is new, the client's email list is replaced
-                                        // by this one address marked as main. An email already on
-                                        // the list leaves the client unchanged.
-                                        if (!dt.Any(x => x.EmailValue == body.email))
-                                        {
-                                            dt = new List<EmailDto>() { new EmailDto() { EmailValue = body.email, IsMain = true } };
-                                            PluginContext.Log.Info("Добавили почту");
-                                            PluginContext.Operations.ChangeClientEmails(dt, client, CredentialsHelper.GetCredentials());
-                                        }
-                                        else
-                                        {
-                                            PluginContext.Log.Info("Такая почта уже есть");
+                                            var dt = client.Emails.Select(x => new EmailDto() { EmailValue = x.Value, IsMain = x.IsMain }).ToList();
+                                            PluginContext.Log.Info($"Уже заполнены {string.Join(" ,", dt.Select(x => x.EmailValue).ToList())} ");
+                                            // If the email is new, the client's email list is replaced
+                                            // by this one address marked as main. An email already on
+                                            // the list leaves the client unchanged.
+                                            if (!dt.Any(x => x.EmailValue == body.email))
+                                            {
+                                                dt = new List<EmailDto>() { new EmailDto() { EmailValue = body.email, IsMain = true } };
+                                                PluginContext.Log.Info("Добавили почту");
+                                                PluginContext.Operations.ChangeClientEmails(dt, client, CredentialsHelper.GetCredentials());
+                                            }
+                                            else
+                                            {
+                                                PluginContext.Log.Info("Такая почта уже есть");
+                                            }
                                         }
                                     }
                                     // The prepayment is added as an external payment item carrying
@@ -1514,10 +1526,13 @@ namespace Brarovo.Front.Api.TallaRel
                                             response.error_code = "CashRegisterSessionIsClosed";
                                             needToReport = true;
                                             // The return still goes through finally, so the
-                                            // closed-session code is sent. mustAddHash is still
-                                            // true at this point, so the reply is also cached.
+                                            // closed-session code is sent. mustAddHash is false
+                                            // here, so the reply is not cached.
                                             return;
                                         }
+                                        // Any other violation is answered by the UnknownError
+                                        // catch below, as the prepayment was not made.
+                                        throw;
                                     }
 
                                     catch (Exception ex)
@@ -1529,7 +1544,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     PluginContext.Operations.AddNotificationMessage("ELSAVIA: Заказ " + order.Number + string.Format(" - Внесена частичная оплата {0} рублей", prepayValue), "ELSAVIAPlugin");
                                     response.success = true;
                                     // Only a prepayment that went through is cached. Both catches
-                                    // below leave mustAddHash as it was.
+                                    // below leave mustAddHash false.
                                     mustAddHash = true;
                                 }
                                 catch (EntityAlreadyInUseException)
@@ -2030,8 +2045,20 @@ namespace Brarovo.Front.Api.TallaRel
                                             break;
                                         }
                                     }
-                                    // The loop polls the entry every 100 ms. A stored true sends
-                                    // the order and tables; a stored false only logs.
+                                    // The order and tables are sent under the registered id, so the
+                                    // service's update_booking_status reply finds the pending entry.
+                                    PluginContext.Log.Info("Наконец-то получили order " + orders);
+                                    var updatedOrder = PluginContext.Operations.GetOrderById(orders.Id);
+                                    var ord = new Request() { pos_id = Settings.Default.pos_id, data = JsonConvert.SerializeObject(new { order = ConvertToOrder(updatedOrder), Tables = PluginContext.Operations.GetRestaurantSections().SelectMany(a => a.Tables).Select(a => new { uuid = a.Id, number = a.Number }) }), id = id.ToString(), method = "update_booking_status", timestamp = DateTime.Now, pos_type = "iiko" };
+                                    PluginContext.Log.Info("отправили" + JsonConvert.SerializeObject(ord));
+                                    var context = SynchronizationContext.Current;
+                                    // The send waits for ws_thread first and then goes
+                                    // through ws_old, whatever native_sockets says.
+                                    await ws_thread;
+                                    await ws_old.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(ord))), WebSocketMessageType.Text, true, source.Token);
+                                    await context;
+                                    // The loop then polls the entry every 100 ms until the reply
+                                    // arrives; either outcome is only logged.
                                     while (true)
                                     {
                                         // wait for answer
@@ -2042,16 +2069,7 @@ namespace Brarovo.Front.Api.TallaRel
                                         }
                                         else if (order.is_success == true)
                                         {
-                                            PluginContext.Log.Info("Наконец-то получили order " + orders);
-                                            var updatedOrder = PluginContext.Operations.GetOrderById(orders.Id);
-                                            var ord = new Request() { pos_id = Settings.Default.pos_id, data = JsonConvert.SerializeObject(new { order = ConvertToOrder(updatedOrder), Tables = PluginContext.Operations.GetRestaurantSections().SelectMany(a => a.Tables).Select(a => new { uuid = a.Id, number = a.Number }) }), id = id.ToString(), method = "update_booking_status", timestamp = DateTime.Now, pos_type = "iiko" };
-                                            PluginContext.Log.Info("отправили" + JsonConvert.SerializeObject(ord));
-                                            var context = SynchronizationContext.Current;
-                                            // The send waits for ws_thread first and then goes
-                                            // through ws_old, whatever native_sockets says.
-                                            await ws_thread;
-                                            await ws_old.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(ord))), WebSocketMessageType.Text, true, source.Token);
-                                            await context;
+                                            PluginContext.Log.Info(string.Format("update_booking_status request succeeded for request {0}", order.externalId));
                                             break;
                                         }
                                         else
