@@ -728,11 +728,11 @@ namespace Brarovo.Front.Api.TallaRel
                                                     PluginContext.Log.Error("Не удалось фискализировать заказ" + ex.Message);
                                                     // A closed cash session ends the request straight
                                                     // away. The return still goes through finally, so
-                                                    // CashRegisterSessionIsClosed is sent, and because
-                                                    // mustAddHash is still true at this point the reply
-                                                    // is also cached.
+                                                    // CashRegisterSessionIsClosed is sent, and with
+                                                    // mustAddHash false the reply is not cached.
                                                     if (ex.Message.Contains("Cafe session is closed"))
                                                     {
+                                                        mustAddHash = false;
                                                         response.success = false;
                                                         response.error_code = "CashRegisterSessionIsClosed";
                                                         needToReport = true;
@@ -1216,11 +1216,15 @@ namespace Brarovo.Front.Api.TallaRel
                                                             PluginContext.Log.Error("Не удалось провести оплату" + ex.Message);
                                                             if (ex.Message.Contains("Cafe session is closed"))
                                                             {
+                                                                mustAddHash = false;
                                                                 response.success = false;
                                                                 response.error_code = "CashRegisterSessionIsClosed";
                                                                 needToReport = true;
                                                                 return;
                                                             }
+                                                            // Any other violation left the part open; it is
+                                                            // answered by the pay_order catch below.
+                                                            throw;
                                                         }
                                                         catch (Exception ex)
                                                         {
@@ -1310,6 +1314,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                     PluginContext.Log.Error("Не удалось провести оплату" + ex.Message);
                                                     if (ex.Message.Contains("Cafe session is closed"))
                                                     {
+                                                        mustAddHash = false;
                                                         response.success = false;
                                                         response.error_code = "CashRegisterSessionIsClosed";
                                                         needToReport = true;
