@@ -122,6 +122,24 @@ namespace Brarovo.Front.Api.TallaRel.Tests
             Assert.Equal(ReserveStatus.Closed, run.Till.GetReserveById(Guid.Parse(bookingId)).Status);
         }
 
+        /// <summary>The service is down when the hold times out: the till's cancel stands, and the retry a minute later tells the service.</summary>
+        [Fact]
+        public void UnpaidHold_ServiceDownAtTimeout_IsToldOnTheRetry()
+        {
+            Settings.Default.booking_timeout = TimeSpan.FromSeconds(2);
+            Settings.Default.initial_timeout = 2000;
+            var bookingId = (string)Hold(MariaPhone, Table3, NextDay(), "20:00:00", 120)["data"]["booking_id"];
+            var port = new Uri(run.Service.Url).Port;
+            run.Service.Dispose();
+
+            Assert.True(SpinWait.SpinUntil(() => run.Till.Log.Lines.Any(x => x.Contains($"попытка 1 автоотмены брони {bookingId} не удалась")), 10000));
+            Assert.Equal(ReserveStatus.Closed, run.Till.GetReserveById(Guid.Parse(bookingId)).Status);
+            run.Service = new ServiceStandIn("--port", port.ToString());
+
+            var told = run.Service.WaitReceived(x => (string)x["method"] == "update_booking_status" && (string)x["data"]?["booking_id"] == bookingId, 90);
+            Assert.False((bool)told["data"]["paid"]);
+        }
+
         /// <summary>The status waiter of every hold ends; an earlier hold's waiter leaves no lock behind.</summary>
         [Fact]
         public void HoldBooking_EveryHoldsStatusWaiterEnds()

@@ -42,7 +42,8 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         }
 
         public Till Till { get; }
-        public ServiceStandIn Service { get; }
+        /// <summary>Replaced by a test that restarts the service on the same port.</summary>
+        public ServiceStandIn Service { get; set; }
         public TallaRel Plugin { get; }
 
         public void Dispose()
