@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using Brarovo.Front.Api.InMemory;
 using Brarovo.Front.Api.TallaRel.Properties;
@@ -39,6 +40,8 @@ namespace Brarovo.Front.Api.TallaRel.Tests
             Settings.Default.pos_inn.Add("Бар|7707654321");
             Plugin = new TallaRel();
             Service.WaitLine(x => x.StartsWith("connected"));
+            // The stand-in accepts the socket a moment before the plug-in takes it for its sends.
+            SpinWait.SpinUntil(() => Till.Log.Lines.Any(x => x.Contains("Подключились к сервису ELSAVIA")), 10000);
         }
 
         public Till Till { get; }
