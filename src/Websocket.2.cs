@@ -1249,7 +1249,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             PluginContext.Operations.SubmitChanges(editSession,
                                                 CredentialsHelper.GetCredentials()).Get(newReserveStub);
                                         PluginContext.Log.Info($"hold_booking: создана бронь {LogFormatHelper.Reserve(newReserve)}");
-                                        new Thread(new cq { zg = new cp { yq = this }, reserveId = newReserve.Id }.zh) { IsBackground = true }.Start();
+                                        new Thread(new HoldBookingAutoCancel { owner = new HoldBookingOwner { websocket = this }, reserveId = newReserve.Id }.Run) { IsBackground = true }.Start();
 
                                         // booking_expire is local time, now plus booking_timeout,
                                         // in "yyyy-MM-dd HH:mm:ss". It is computed before the

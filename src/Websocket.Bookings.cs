@@ -21,7 +21,7 @@ namespace Brarovo.Front.Api.TallaRel
     public partial class Websocket
     {
         /// <summary>
-        /// Failed tries of the hold auto-cancel (cq.zh) before staff are told to cancel by hand. The
+        /// Failed tries of the hold auto-cancel (HoldBookingAutoCancel.Run) before staff are told to cancel by hand. The
         /// tries are one minute apart.
         /// </summary>
         private const int HoldBookingCancelAttempts = 3;
@@ -32,21 +32,21 @@ namespace Brarovo.Front.Api.TallaRel
         private static readonly Regex EmailPattern = new Regex(@"^[^@\s]+@[^@\s]+\.[^@\s]+$", RegexOptions.Compiled);
 
         /// <summary>
-        /// The outer closure of the hold auto-cancel: the Websocket that tells the service.
+        /// The owner of the hold auto-cancel: the Websocket that tells the service.
         /// </summary>
-        private sealed class cp
+        private sealed class HoldBookingOwner
         {
-            public Websocket yq;
+            public Websocket websocket;
         }
 
         /// <summary>
-        /// The hold auto-cancel of one reserve; zh (Websocket.cs) runs it on its own thread.
+        /// The hold auto-cancel of one reserve; Run (Websocket.cs) runs it on its own thread.
         /// </summary>
-        private sealed partial class cq
+        private sealed partial class HoldBookingAutoCancel
         {
             public Guid reserveId;
 
-            public cp zg;
+            public HoldBookingOwner owner;
         }
 
         /// <summary>
@@ -56,8 +56,8 @@ namespace Brarovo.Front.Api.TallaRel
         /// </summary>
         private bool CanCreateReserve(List<Guid> table_id_list, DateTime end, DateTime start)
         {
-            var closure = new ct { table_id_list = table_id_list };
-            foreach (var entry in CashHelper.Reserves.Where(closure.zo))
+            var tableFilter = new ReserveTableFilter { table_id_list = table_id_list };
+            foreach (var entry in CashHelper.Reserves.Where(tableFilter.HasListedTable))
             {
                 var reserve = PluginContext.Operations.TryGetReserveById(entry.Key);
                 if (reserve == null || reserve.Status == ReserveStatus.Closed)

@@ -18,9 +18,9 @@ namespace Brarovo.Front.Api.TallaRel;
 
 public partial class Websocket : IDisposable
 {
-	private sealed partial class cq
+	private sealed partial class HoldBookingAutoCancel
 	{
-		internal void zh()
+		internal void Run()
 		{
 			try
 			{
@@ -35,7 +35,7 @@ public partial class Websocket : IDisposable
 					try
 					{
 						IReserve bookingReserve = PluginContext.Operations.TryGetReserveById(reserveId);
-						if ((object)bookingReserve == null)
+						if (bookingReserve == null)
 						{
 							PluginContext.Log.Info($"hold_booking: бронь {reserveId} удалена, автоотмена не нужна");
 							break;
@@ -54,8 +54,8 @@ public partial class Websocket : IDisposable
 						if (!cancelledInTill)
 							PluginContext.Operations.CancelReserve(bookingReserve, ReserveCancelReason.ClientRefused, CredentialsHelper.GetCredentials());
 						cancelledInTill = true;
-						zg.yq.CancelReserve(((IEntity)bookingReserve).Id, "Истекло время ожидания");
-						CashHelper.RemoveReserve(((IEntity)bookingReserve).Id);
+						owner.websocket.CancelReserve(bookingReserve.Id, "Истекло время ожидания");
+						CashHelper.RemoveReserve(bookingReserve.Id);
 						break;
 					}
 					catch (Exception ex)
@@ -75,25 +75,25 @@ public partial class Websocket : IDisposable
 					attempt++;
 				}
 			}
-			catch (Exception ex2)
+			catch (Exception ex)
 			{
 				// Catches errors from the sleeps and staff messages so nothing escapes the thread.
-				ErrorLog.Write($"hold_booking: автоотмена брони {reserveId} прервана", ex2);
+				ErrorLog.Write($"hold_booking: автоотмена брони {reserveId} прервана", ex);
 			}
 		}
 	}
 
-	private sealed class ct
+	private sealed class ReserveTableFilter
 	{
 		public List<Guid> table_id_list;
 
 		public Func<Guid, bool> containsTablePredicate;
 
-		internal bool zo(KeyValuePair<Guid, ConcurrentBag<Guid>> x)
+		internal bool HasListedTable(KeyValuePair<Guid, ConcurrentBag<Guid>> x)
 		{
 			// True when any table in the entry's bag is in table_id_list. The predicate is created
 			// once and reused.
-			return x.Value.Any(containsTablePredicate ?? (containsTablePredicate = new Func<Guid, bool>(IsInTableList)));
+			return x.Value.Any(containsTablePredicate ?? (containsTablePredicate = IsInTableList));
 		}
 
 		internal bool IsInTableList(Guid t)
