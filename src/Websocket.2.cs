@@ -68,7 +68,7 @@ namespace Brarovo.Front.Api.TallaRel
                         if (hash.TryGet(request.id, out cachedResult))
                         {
                             response = cachedResult;
-                            PluginContext.Log.Info("We have hashed answer:\r\n" + RemoteTerminalHelper.MaskSecrets(JsonConvert.SerializeObject((object)response)));
+                            PluginContext.Log.Info("We have hashed answer:\r\n" + RemoteTerminalHelper.MaskSecrets(JsonConvert.SerializeObject(response)));
                         }
                         else
                         {
@@ -85,13 +85,12 @@ namespace Brarovo.Front.Api.TallaRel
                                             cacheResult = false;
                                             ITerminal terminal = FindTerminal(RemoteTerminalHelper.ParseTerminalId(request.data).Value);
                                             PluginContext.Log.Info(string.Format("get_config remote: запрашиваем настройки кассы {0} ({1})", terminal.Name, terminal.Id));
-                                            RemoteConfigResponse response1 = await CallTerminalOperation<RemoteConfigResponse>(terminal, "GetConfig", "{}");
+                                            RemoteConfigResponse configResponse = await CallTerminalOperation<RemoteConfigResponse>(terminal, "GetConfig", "{}");
                                             response.data = new
                                             {
-                                                config = response1?.config
+                                                config = configResponse?.config
                                             };
                                             PluginContext.Log.Info("get_config remote: настройки кассы " + terminal.Name + " получены");
-                                            terminal = null;
                                         }
                                         else
                                         {
@@ -126,7 +125,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     cacheResult = false;
                                     try
                                     {
-                                        Models.Config config = ((JToken)request.data)?.ToObject<Body>()?.config;
+                                        Models.Config config = request.data?.ToObject<Body>()?.config;
                                         // A missing or empty DynamicKeys set is refused. The break
                                         // leaves the switch from inside the try.
                                         if (config?.DynamicKeys == null || !config.DynamicKeys.Any())
@@ -201,7 +200,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             break;
                                         }
 
-                                        Body data = ((JToken)request.data).ToObject<Body>();
+                                        Body data = request.data.ToObject<Body>();
                                         // Only a missing config is answered. A successful apply
                                         // stores the settings, clears waiting_settings and sends
                                         // nothing.
@@ -252,19 +251,19 @@ namespace Brarovo.Front.Api.TallaRel
                                 {
                                     try
                                     {
-                                        Body orderCompleteBody = ((JToken)request.data).ToObject<Body>();
+                                        Body orderCompleteBody = request.data.ToObject<Body>();
                                         PluginContext.Log.Info("Refund completed for order " + orderCompleteBody.order_id);
-                                        var requestId = orderCompleteBody.order_id;
+                                        var orderId = orderCompleteBody.order_id;
                                         lock (returnDataSync)
                                         {
                                             // refund_order_complete matches its return request by
                                             // OrderId. start_refund_order and start_refund_booking
                                             // match by RequestId.
-                                            OrderReturnRequest returnRequest = return_data.FirstOrDefault(x => x.OrderId == requestId);
+                                            OrderReturnRequest returnRequest = return_data.FirstOrDefault(x => x.OrderId == orderId);
                                             if (returnRequest != null)
                                                 returnRequest.Processed(null);
                                             else
-                                                PluginContext.Log.Warn(string.Format("Get refund_order_complete request for order {0}, which is not waiting", requestId));
+                                                PluginContext.Log.Warn(string.Format("Get refund_order_complete request for order {0}, which is not waiting", orderId));
                                         }
                                         break;
                                     }
@@ -293,7 +292,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             }
                                             else
                                             {
-                                                PluginContext.Log.Info("returnRequest " + JsonConvert.SerializeObject((object)returnRequest));
+                                                PluginContext.Log.Info("returnRequest " + JsonConvert.SerializeObject(returnRequest));
                                                 PluginContext.Log.Info("Return error for order: " + returnRequest.OrderId + ", " + (request.description ?? "Ошибка при возврате"));
                                                 returnRequest.Processed(request.description ?? "Ошибка при возврате");
                                             }
@@ -329,7 +328,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                     // This failure mark is never sent, because the case
                                                     // clears successSend below.
                                                     response.success = false;
-                                                    PluginContext.Log.Info("returnRequest " + JsonConvert.SerializeObject((object)returnRequest));
+                                                    PluginContext.Log.Info("returnRequest " + JsonConvert.SerializeObject(returnRequest));
                                                     PluginContext.Log.Info("Return error for order: " + returnRequest.OrderId + ", " + (request.description ?? "Ошибка при возврате"));
                                                     returnRequest.Processed(request.description ?? "Ошибка при возврате");
                                                 }
@@ -352,13 +351,13 @@ namespace Brarovo.Front.Api.TallaRel
                                     // fills in the current online state of each till.
                                     cacheResult = false;
                                     ITerminalsGroup terminalGroup = PluginContext.Operations.GetHostTerminalsGroup();
-                                    IReadOnlyList<ITerminal> source = PluginContext.Operations.GetTerminalsGroupTerminals(terminalGroup);
+                                    IReadOnlyList<ITerminal> groupTerminals = PluginContext.Operations.GetTerminalsGroupTerminals(terminalGroup);
                                     // The group may have no main terminal, and BuildTerminalList
                                     // then gets null.
                                     var mainTerminalId = terminalGroup.MainTerminal?.Id;
                                     var terminals = RemoteTerminalHelper.BuildTerminalList(
-                                        source.Select(terminal => (terminal.Id, terminal.Name)), mainTerminalId);
-                                    await FillTerminalStates(terminals, source);
+                                        groupTerminals.Select(terminal => (terminal.Id, terminal.Name)), mainTerminalId);
+                                    await FillTerminalStates(terminals, groupTerminals);
                                     PluginContext.Log.Info(string.Format(
                                         "get_terminals: группа {0}, касс {1}, на связи {2}",
                                         terminalGroup.Name, terminals.Count,
@@ -371,7 +370,7 @@ namespace Brarovo.Front.Api.TallaRel
                                 }
                                 case "ping":
                                 {
-                                    Body pingData = ((JToken)request.data).ToObject<Body>();
+                                    Body pingData = request.data.ToObject<Body>();
                                     cacheResult = false;
                                     // ping is never stored, so each ping gets fresh timestamps.
                                     response.description = "pong";
@@ -379,8 +378,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     DateTime? timestamp = pingData.timestamp;
                                     DateTime utcTime = DateTime.UtcNow;
                                     TimeSpan? timeUpdated = timestamp.HasValue ? utcTime - timestamp.Value : (TimeSpan?)null;
-                                    TimeSpan valueOrDefault = timeUpdated.GetValueOrDefault();
-                                    long milliseconds = (long)valueOrDefault.TotalMilliseconds;
+                                    long milliseconds = (long)timeUpdated.GetValueOrDefault().TotalMilliseconds;
                                     response.data = new
                                     {
                                         original_timestamp = pingData.timestamp,
@@ -409,20 +407,19 @@ namespace Brarovo.Front.Api.TallaRel
                                 }
                                 case "get_table":
                                 {
-                                    Body bodyForTable = ((JToken)request.data).ToObject<Body>();
+                                    Body bodyForTable = request.data.ToObject<Body>();
                                     Guid? tableId = bodyForTable.table_id;
                                     if (!tableId.HasValue)
                                         throw new Exception("Не указан стол");
-                                    IEnumerable<ITable> all = PluginContext.Operations.GetRestaurantSections().SelectMany(a => (IEnumerable<ITable>)a.Tables);
-                                    IEnumerable<ITable> source1 = all.Where(a => a.IsActive);
-                                    List<ITable> list = source1.ToList();
-                                    foreach (ITable itable2 in list)
+                                    IEnumerable<ITable> all = PluginContext.Operations.GetRestaurantSections().SelectMany(a => a.Tables);
+                                    List<ITable> activeTables = all.Where(a => a.IsActive).ToList();
+                                    foreach (ITable table in activeTables)
                                         PluginContext.Log.Info(string.Format(
                                             "Помещение Id {0} Name {1} IsActive {2} TerminalsGroupName {3} TerminalsGroupId {4} ",
-                                            itable2.Id, itable2.Name, itable2.IsActive,
-                                            itable2.RestaurantSection.TerminalsGroup.Name,
-                                            itable2.RestaurantSection.TerminalsGroup.Id));
-                                    List<Guid> list2 = all.Select(a => a.Id).ToList();
+                                            table.Id, table.Name, table.IsActive,
+                                            table.RestaurantSection.TerminalsGroup.Name,
+                                            table.RestaurantSection.TerminalsGroup.Id));
+                                    List<Guid> sectionTableIds = all.Select(a => a.Id).ToList();
                                     PluginContext.Log.Info(string.Format(
                                         "Settings.Default.show_current_group {0} terminalGroup.Name {1}  terminalGroup.Id {2}  ",
                                         Settings.Default.show_current_group, TallaRel.terminalGroup.Name,
@@ -434,13 +431,13 @@ namespace Brarovo.Front.Api.TallaRel
                                     if (!TallaRel.tables.Contains(tableId.Value))
                                         PluginContext.Log.Info(string.Format(
                                             "Среди выбранной терминальной группы не нашли бы стол {0}", bodyForTable.table_id));
-                                    else if (!list2.Contains(tableId.Value))
+                                    else if (!sectionTableIds.Contains(tableId.Value))
                                     {
                                         response.success = false;
                                         response.description = "Не найден стол";
                                         break;
                                     }
-                                    List<IOrder> allOrders = GetAllOrders(new Guid?(tableId.Value));
+                                    List<IOrder> allOrders = GetAllOrders(tableId);
                                     PluginContext.Log.Info(string.Format("Orders on table (without filter) {0} = {1}",
                                         tableId, allOrders.Count));
                                     List<Models.Order> orders = allOrders.Where(a => a.Status == OrderStatus.New
@@ -468,17 +465,17 @@ namespace Brarovo.Front.Api.TallaRel
                                 }
                                 case "create_order":
                                 {
-                                    Body bodyForCreateOrder = ((JToken)request.data).ToObject<Body>();
+                                    Body bodyForCreateOrder = request.data.ToObject<Body>();
                                     PluginContext.Operations.CreateEditSession();
-                                    IOrder entity = CreateOrder(bodyForCreateOrder.items, new List<string>()
+                                    IOrder createdOrder = CreateOrder(bodyForCreateOrder.items, new List<string>()
                                     {
                                         "Гость"
                                     }, null, null, null);
-                                    if (entity != null)
+                                    if (createdOrder != null)
                                     {
                                         response.data = new
                                         {
-                                            order = ConvertToOrder(entity, null, null, false, false, null)
+                                            order = ConvertToOrder(createdOrder, null, null, false, false, null)
                                         };
                                         break;
                                     }
@@ -488,18 +485,18 @@ namespace Brarovo.Front.Api.TallaRel
                                 }
                                 case "combine_orders":
                                 {
-                                    Guid? table_id2 = ((JToken)request.data).ToObject<Body>().table_id;
-                                    if (!table_id2.HasValue)
+                                    Guid? tableId = request.data.ToObject<Body>().table_id;
+                                    if (!tableId.HasValue)
                                         throw new Exception("Не указан стол");
                                     // combine_orders and get_last_order both refuse tables outside
                                     // TallaRel.tables.
-                                    if (!TallaRel.tables.Contains(table_id2.Value))
+                                    if (!TallaRel.tables.Contains(tableId.Value))
                                     {
                                         response.success = false;
                                         response.description = "Не найден стол";
                                         break;
                                     }
-                                    List<IOrder> openOrders = GetAllOrders(new Guid?(table_id2.Value))
+                                    List<IOrder> openOrders = GetAllOrders(tableId)
                                         .Where(a => !(a is IDeliveryOrder))
                                         .Where(a => a.Status == OrderStatus.New || a.Status == OrderStatus.Bill)
                                         .ToList();
@@ -533,7 +530,7 @@ namespace Brarovo.Front.Api.TallaRel
                                         }
                                         // The orders are read again after the moves, so the answer
                                         // shows where the items ended up.
-                                        openOrders = GetAllOrders(new Guid?(table_id2.Value))
+                                        openOrders = GetAllOrders(tableId)
                                             .Where(a => !(a is IDeliveryOrder))
                                             .Where(a => a.Status == OrderStatus.New || a.Status == OrderStatus.Bill)
                                             .ToList();
@@ -549,8 +546,8 @@ namespace Brarovo.Front.Api.TallaRel
                                 }
                                 case "get_last_order":
                                 {
-                                    Body body2 = ((JToken)request.data).ToObject<Body>();
-                                    Guid? table_id = body2.table_id;
+                                    Body bodyForLastOrder = request.data.ToObject<Body>();
+                                    Guid? table_id = bodyForLastOrder.table_id;
                                     if (!table_id.HasValue)
                                         throw new Exception("Не указан стол");
                                     if (!TallaRel.tables.Contains(table_id.Value))
@@ -561,14 +558,14 @@ namespace Brarovo.Front.Api.TallaRel
                                     }
                                     // The last order is the closed, non-delivery order with at
                                     // least one guest and the highest Number.
-                                    IOrder entity1 = GetAllOrders(body2.table_id)
+                                    IOrder lastOrder = GetAllOrders(bodyForLastOrder.table_id)
                                         .Where(a => !(a is IDeliveryOrder)).Where(a => a.Status == OrderStatus.Closed)
                                         .Where(a => a.Guests.Count > 0).OrderByDescending(a => a.Number).FirstOrDefault();
-                                    if (entity1 != null)
+                                    if (lastOrder != null)
                                     {
                                         response.data = new
                                         {
-                                            order = ConvertToOrder(entity1, null, null, false, false, null)
+                                            order = ConvertToOrder(lastOrder, null, null, false, false, null)
                                         };
                                         break;
                                     }
@@ -594,7 +591,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     // The body is parsed outside the pay_order try. A malformed
                                     // body is therefore answered by the outermost catches, not by
                                     // the pay_order ones.
-                                    var body = ((JToken)request.data).ToObject<Body>();
+                                    var body = request.data.ToObject<Body>();
                                     var operations = PluginContext.Operations;
 
                                     try
@@ -941,7 +938,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                     catch (ConstraintViolationException ex)
                                                     {
                                                         ClearPaymentsAddedInRequest(order.Id, prepaidGuids);
-                                                        ErrorLog.Write("Не удалось фискализировать заказ", (Exception)ex);
+                                                        ErrorLog.Write("Не удалось фискализировать заказ", ex);
                                                         // A closed cash-register session gets its own code,
                                                         // CashRegisterSessionIsClosed. The break leaves the
                                                         // switch, and the finally still sends the answer.
@@ -999,10 +996,10 @@ namespace Brarovo.Front.Api.TallaRel
                                                         PluginContext.Operations.AddErrorMessage(
                                                             "ELSAVIA - заказ заблокирован. Необходимо выйти из заказа.", "ELSAVIA");
                                                     }
-                                                    catch (ConstraintViolationException ex6)
+                                                    catch (ConstraintViolationException ex)
                                                     {
-                                                        ErrorLog.Write("Не удалось провести оплату", (Exception)ex6);
-                                                        if (Helper.IsCafeSessionClosed(ex6))
+                                                        ErrorLog.Write("Не удалось провести оплату", ex);
+                                                        if (Helper.IsCafeSessionClosed(ex))
                                                         {
                                                             response.success = false;
                                                             response.error_code = "CashRegisterSessionIsClosed";
@@ -1060,7 +1057,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     catch (ConstraintViolationException ex)
                                     {
                                         cacheResult = false;
-                                        ErrorLog.Write((Exception)ex);
+                                        ErrorLog.Write(ex);
                                         response.success = false;
                                         response.description = ex.Message;
                                         response.error_code = "CurrencyNotFound";
@@ -1070,7 +1067,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     catch (RefundNeededException ex)
                                     {
                                         cacheResult = false;
-                                        ErrorLog.Write((Exception)ex);
+                                        ErrorLog.Write(ex);
                                         response.success = false;
                                         response.description = ex.Message;
                                         response.error_code = "RefundNeeded";
@@ -1080,7 +1077,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     catch (NotAvailableException ex)
                                     {
                                         cacheResult = false;
-                                        ErrorLog.Write((Exception)ex);
+                                        ErrorLog.Write(ex);
                                         response.success = false;
                                         response.description = ex.Message;
                                         response.error_code = "FnNotAvailable";
@@ -1090,7 +1087,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     catch (PaymentRetryLaterException ex)
                                     {
                                         cacheResult = false;
-                                        ErrorLog.Write((Exception)ex);
+                                        ErrorLog.Write(ex);
                                         response.success = false;
                                         response.description = ex.Message;
                                         response.error_code = "UnknownError";
@@ -1100,7 +1097,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     catch (AlreadyPayedByAnotherTypeException ex)
                                     {
                                         cacheResult = false;
-                                        ErrorLog.Write((Exception)ex);
+                                        ErrorLog.Write(ex);
                                         response.success = false;
                                         response.description = ex.Message;
                                         response.error_code = "PaymentError";
@@ -1173,7 +1170,7 @@ namespace Brarovo.Front.Api.TallaRel
                                 {
                                     try
                                     {
-                                        var data = ((JToken)request.data).ToObject<BanquetBody>();
+                                        var data = request.data.ToObject<BanquetBody>();
                                         // The booking is refused with InvalidInn unless
                                         // InnHelper.InnExists accepts the INN from the request.
                                         // This check comes before any client is looked up or
@@ -1315,7 +1312,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                         };
 
                                                         string request_response_string =
-                                                            JsonConvert.SerializeObject((object)request_response_request);
+                                                            JsonConvert.SerializeObject(request_response_request);
                                                         PluginContext.Log.Info("Response: " + RemoteTerminalHelper.MaskSecrets(request_response_string));
                                                         Send(request_response_string);
 
@@ -1360,7 +1357,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                             PluginContext.Log.Info(
                                                                 $"Update booking status for reserve: {id} {(!request.success ? "С ошибкой" : "Успешно")}");
 
-                                                            var confirmedBody = ((JToken)request.data).ToObject<ClientResponse>();
+                                                            var confirmedBody = request.data.ToObject<ClientResponse>();
                                                             var request_response_request = new StandartRequest()
                                                             {
                                                                 method = "update_booking_status",
@@ -1373,7 +1370,7 @@ namespace Brarovo.Front.Api.TallaRel
 
                                                             string request_response_string =
                                                                 JsonConvert.SerializeObject(
-                                                                    (object)request_response_request);
+                                                                    request_response_request);
                                                             PluginContext.Log.Info("Response: " + RemoteTerminalHelper.MaskSecrets(request_response_string));
                                                             Send(request_response_string);
 
@@ -1392,7 +1389,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     catch (ConstraintViolationException ex)
                                     {
                                         cacheResult = false;
-                                        ErrorLog.Write((Exception)ex);
+                                        ErrorLog.Write(ex);
                                         response.success = false;
                                         response.description = ex.Message;
                                         response.error_code = "CurrencyNotFound";
@@ -1431,7 +1428,7 @@ namespace Brarovo.Front.Api.TallaRel
 
                                     // The body is parsed outside the try, so a malformed body goes
                                     // to the outermost handlers.
-                                    var formBody = ((JToken)request.data).ToObject<Body>();
+                                    var formBody = request.data.ToObject<Body>();
 
                                     try
                                     {
@@ -1719,7 +1716,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             }
                                             catch (ConstraintViolationException ex)
                                             {
-                                                ErrorLog.Write("Не удалось фискализировать заказ", (Exception)ex);
+                                                ErrorLog.Write("Не удалось фискализировать заказ", ex);
                                                 ClearPaymentsAddedInRequest(formOrderCopy.Id, prepaidGuids);
                                                 if (Helper.IsCafeSessionClosed(ex))
                                                 {
@@ -1733,7 +1730,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             }
                                             catch (BeforeProceedOrderPaymentOperationException ex)
                                             {
-                                                ErrorLog.Write((Exception)ex);
+                                                ErrorLog.Write(ex);
                                                 ClearPaymentsAddedInRequest(formOrderCopy.Id, prepaidGuids);
                                                 throw new PaymentRetryLaterException(
                                                     "Касса отклонила операцию. Проверьте сообщение на экране кассы и устраните причину");
@@ -1757,7 +1754,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     catch (ConstraintViolationException ex)
                                     {
                                         cacheResult = false;
-                                        ErrorLog.Write((Exception)ex);
+                                        ErrorLog.Write(ex);
                                         response.success = false;
                                         response.description = ex.Message;
                                         response.error_code = "CurrencyNotFound";
@@ -1767,7 +1764,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     catch (RefundNeededException ex)
                                     {
                                         cacheResult = false;
-                                        ErrorLog.Write((Exception)ex);
+                                        ErrorLog.Write(ex);
                                         response.success = false;
                                         response.description = ex.Message;
                                         response.error_code = "RefundNeeded";
@@ -1777,7 +1774,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     catch (NotAvailableException ex)
                                     {
                                         cacheResult = false;
-                                        ErrorLog.Write((Exception)ex);
+                                        ErrorLog.Write(ex);
                                         response.success = false;
                                         response.description = ex.Message;
                                         response.error_code = "FnNotAvailable";
@@ -1787,7 +1784,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     catch (PaymentRetryLaterException ex)
                                     {
                                         cacheResult = false;
-                                        ErrorLog.Write((Exception)ex);
+                                        ErrorLog.Write(ex);
                                         response.success = false;
                                         response.description = ex.Message;
                                         response.error_code = "UnknownError";
@@ -1841,7 +1838,7 @@ namespace Brarovo.Front.Api.TallaRel
                                 case "checkin":
                                 case "loyalty_checkin":
                                 {
-                                    var checkInData = ((JToken)request.data).ToObject<Body>();
+                                    var checkInData = request.data.ToObject<Body>();
                                     var searchOrderId = checkInData.order_id;
                                     // GetOrderById is called directly, so a missing order or
                                     // order_id ends in the outermost catch with code Error.
@@ -1965,12 +1962,12 @@ namespace Brarovo.Front.Api.TallaRel
                                                 // ErrorResponse. If error is true, the answer is a
                                                 // failure with its error_message. Otherwise the
                                                 // whole JSON is passed on as data.
-                                                var modelVehicle =
+                                                var errorResponse =
                                                     JsonConvert.DeserializeObject<ErrorResponse>(loyaltyResponse);
-                                                if (modelVehicle?.error == true)
+                                                if (errorResponse?.error == true)
                                                 {
                                                     response.success = false;
-                                                    response.description = modelVehicle.error_message;
+                                                    response.description = errorResponse.error_message;
                                                 }
                                                 else
                                                 {
@@ -2002,7 +1999,7 @@ namespace Brarovo.Front.Api.TallaRel
                                     // The waiter call text reaches the screen only when
                                     // show_waiter_notification is on, but the answer is a success
                                     // either way.
-                                    Body waiterData = ((JToken)request.data).ToObject<Body>();
+                                    Body waiterData = request.data.ToObject<Body>();
                                     if (Settings.Default.show_waiter_notification)
                                         PluginContext.Operations.AddNotificationMessage(waiterData.text, "ELSAVIA");
                                     response.success = true;
@@ -2032,14 +2029,14 @@ namespace Brarovo.Front.Api.TallaRel
                                 {
                                     // Same as order_closed: the reply to a cash-session notice is
                                     // only matched to its waiter.
-                                    if (!cashdeskSessions.TrySetResult(request.id, request.success, out var cashdeskOrderId))
+                                    if (!cashdeskSessions.TrySetResult(request.id, request.success, out var sessionId))
                                     {
                                         PluginContext.Log.Warn($"cashdesk_session: ответ на запрос {request.id}, который уже не ждём (таймаут или перезапуск плагина)");
                                     }
                                     else
                                     {
                                         PluginContext.Log.Info(
-                                            $"Оповестили об изменении кассовой смены {cashdeskOrderId} {(!request.success ? "С ошибкой" : "Успешно")}");
+                                            $"Оповестили об изменении кассовой смены {sessionId} {(!request.success ? "С ошибкой" : "Успешно")}");
                                     }
 
                                     successSend = false;
@@ -2051,14 +2048,14 @@ namespace Brarovo.Front.Api.TallaRel
                                     // The service's reply resolves the pending booking status
                                     // wait. Like the other replies, it is neither answered nor
                                     // stored.
-                                    if (!update_booking_status.TrySetResult(request.id, request.success, out var otheId))
+                                    if (!update_booking_status.TrySetResult(request.id, request.success, out var reserveId))
                                     {
                                         PluginContext.Log.Warn($"update_booking_status: ответ на запрос {request.id}, который уже не ждём (таймаут или перезапуск плагина)");
                                     }
                                     else
                                     {
                                         PluginContext.Log.Info(
-                                            $"Update booking status for reserve: {otheId} {(!request.success ? "С ошибкой" : "Успешно")}");
+                                            $"Update booking status for reserve: {reserveId} {(!request.success ? "С ошибкой" : "Успешно")}");
                                     }
 
                                     successSend = false;
@@ -2325,11 +2322,11 @@ namespace Brarovo.Front.Api.TallaRel
                                                 // upload. Random.Next excludes its upper bound, so
                                                 // the values run from 0 to 65534.
                                                 var partId = (ushort)new Random().Next(ushort.MinValue, ushort.MaxValue);
-                                                // Bytes per block, rounded up so that blocks * left
+                                                // Bytes per block, rounded up so that blocks * blockLength
                                                 // covers the whole file. Example: a 10,000,003-byte
                                                 // archive in 5 blocks gives 2,000,001 bytes per
                                                 // block.
-                                                var left = inFile.Length / blocks + (inFile.Length % blocks > 0 ? 1 : 0);
+                                                var blockLength = inFile.Length / blocks + (inFile.Length % blocks > 0 ? 1 : 0);
                                                 for (int block = 0; block < blocks; block++)
                                                 {
                                                     var id = Guid.NewGuid();
@@ -2342,7 +2339,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                     logsToken.AddOrUpdate(id, Guid.NewGuid(),
                                                         applyTime);
 
-                                                    byte[] b = new byte[left];
+                                                    byte[] b = new byte[blockLength];
                                                     PluginContext.Log.Info($"Read logs block {block}");
                                                     // The last block, or a short read, carries only the bytes read.
                                                     var read = inFile.Read(b, 0, b.Length);
@@ -2567,21 +2564,21 @@ namespace Brarovo.Front.Api.TallaRel
                     catch (PaymentActionFailedException ex)
                     {
                         cacheResult = false;
-                        string str = Helper.GetPaymentActionFailedMessage(ex) ?? ex.Message;
+                        string message = Helper.GetPaymentActionFailedMessage(ex) ?? ex.Message;
                         // A busy register is detected from ex.Details and gets UnknownError. When
                         // the request carried bonuses, LoyaltyError overrides both codes.
                         bool isBusy = Helper.IsCashRegisterBusyMessage(ex.Details);
-                        PluginContext.Log.Error(str);
+                        PluginContext.Log.Error(message);
                         response.success = false;
-                        response.description = str;
+                        response.description = message;
                         response.error_code = isBusy ? "UnknownError" : "PaymentError";
-                        var ex2 = ((JToken)request.data).ToObject<Body>();
-                        if (ex2 != null && ex2.bonus_to_apply > 0)
+                        var requestBody = request.data.ToObject<Body>();
+                        if (requestBody != null && requestBody.bonus_to_apply > 0)
                         {
                             response.error_code = "LoyaltyError";
                         }
 
-                        PluginContext.Operations.AddErrorMessage(str, "ELSAVIA");
+                        PluginContext.Operations.AddErrorMessage(message, "ELSAVIA");
                     }
                     catch (EntityAlreadyInUseException)
                     {
@@ -2597,7 +2594,7 @@ namespace Brarovo.Front.Api.TallaRel
                     {
                         cacheResult = false;
                         bool isBusy = Helper.IsCashRegisterBusy(ex);
-                        string str = isBusy
+                        string message = isBusy
                             ? Helper.GetPaymentErrorMessage(ex)
                             : ex.Message;
                         response.error_code = isBusy ? "UnknownError" : "Error";
@@ -2605,19 +2602,19 @@ namespace Brarovo.Front.Api.TallaRel
                         // only log it and answer.
                         if (request.method == "pay_order")
                         {
-                            PluginContext.Operations.AddErrorMessage("ELSAVIA: " + str, "ELSAVIA");
+                            PluginContext.Operations.AddErrorMessage("ELSAVIA: " + message, "ELSAVIA");
                         }
 
                         ErrorLog.Write(ex);
                         response.success = false;
-                        response.description = str;
+                        response.description = message;
                     }
                 }
                 finally
                 {
                     // Null fields are left out, so an unset error_code, description or data
                     // doesn't appear in the message.
-                    string response_string = JsonConvert.SerializeObject((object)response, new JsonSerializerSettings()
+                    string response_string = JsonConvert.SerializeObject(response, new JsonSerializerSettings()
                     {
                         NullValueHandling = NullValueHandling.Ignore
                     });

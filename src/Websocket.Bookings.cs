@@ -111,7 +111,7 @@ namespace Brarovo.Front.Api.TallaRel
                 }
 
                 // booking_id is the reserve id, and the prepayment goes on the reserve's order.
-                var body = ((JToken)request.data).ToObject<BanquetBody>();
+                var body = request.data.ToObject<BanquetBody>();
                 var reserve = PluginContext.Operations.TryGetReserveById(body.booking_id);
                 if (reserve == null)
                 {

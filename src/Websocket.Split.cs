@@ -130,7 +130,7 @@ namespace Brarovo.Front.Api.TallaRel
                         }
                         catch (ConstraintViolationException ex)
                         {
-                            ErrorLog.Write($"Не удалось провести оплату дочернего заказа {childOrderId}", (Exception)ex);
+                            ErrorLog.Write($"Не удалось провести оплату дочернего заказа {childOrderId}", ex);
                             // A closed cash session stops the whole group and is answered as is.
                             if (Helper.IsCafeSessionClosed(ex))
                             {
@@ -232,7 +232,7 @@ namespace Brarovo.Front.Api.TallaRel
                     }
                     catch (ConstraintViolationException ex)
                     {
-                        ErrorLog.Write($"Не удалось фискализировать дочерний заказ {childOrderId}", (Exception)ex);
+                        ErrorLog.Write($"Не удалось фискализировать дочерний заказ {childOrderId}", ex);
                         ClearPaymentsAddedInRequest(childOrderId, prepaidGuids);
                         if (Helper.IsCafeSessionClosed(ex))
                         {
@@ -244,7 +244,7 @@ namespace Brarovo.Front.Api.TallaRel
                     }
                     catch (BeforeProceedOrderPaymentOperationException ex)
                     {
-                        ErrorLog.Write((Exception)ex);
+                        ErrorLog.Write(ex);
                         ClearPaymentsAddedInRequest(childOrderId, prepaidGuids);
                         throw new PaymentRetryLaterException(Helper.PaymentRejectedByCashRegisterMessage);
                     }

@@ -98,7 +98,7 @@ namespace Brarovo.Front.Api.TallaRel
         /// Fills online and the versions of each till: this till from its own state, the others
         /// through GetState, all at once. A till that doesn't answer is left offline. Never throws.
         /// </summary>
-        private async Task FillTerminalStates(List<TerminalInfo> terminals, IReadOnlyList<ITerminal> source)
+        private async Task FillTerminalStates(List<TerminalInfo> terminals, IReadOnlyList<ITerminal> groupTerminals)
         {
             try
             {
@@ -109,7 +109,7 @@ namespace Brarovo.Front.Api.TallaRel
                     {
                         var state = info.id == hostId
                             ? GetTerminalState()
-                            : await CallTerminalOperation<TerminalState>(source.First(x => x.Id == info.id), "GetState", "{}");
+                            : await CallTerminalOperation<TerminalState>(groupTerminals.First(x => x.Id == info.id), "GetState", "{}");
                         info.online = state != null;
                         info.plugin_version = state?.plugin_version;
                         info.iiko_front_version = state?.iiko_front_version;
