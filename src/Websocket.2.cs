@@ -596,27 +596,27 @@ namespace Brarovo.Front.Api.TallaRel
 
                                     try
                                     {
-                                        var uiOrderId = body.order_id;
-                                        var uiOrder = PluginContext.Operations.TryGetOrderById(uiOrderId.Value);
-                                        var uiSplittedGroup = ExternalDataHelper.FindProcessedSplitGroup(
-                                            uiOrderId.Value, uiOrder, body);
+                                        var orderId = body.order_id;
+                                        var requestedOrder = PluginContext.Operations.TryGetOrderById(orderId.Value);
+                                        var splittedGroup = ExternalDataHelper.FindProcessedSplitGroup(
+                                            orderId.Value, requestedOrder, body);
                                         // The request total is sum plus bonus_to_apply. When that
                                         // total equals the total of a split group already recorded
                                         // for this order, the group's child orders are paid
                                         // instead of the requested order. Example: children of 700
                                         // and 300 match a sum of 900 with a bonus of 100.
-                                        if (uiSplittedGroup != null && uiSplittedGroup.Sum == body.sum + body.bonus_to_apply)
+                                        if (splittedGroup != null && splittedGroup.Sum == body.sum + body.bonus_to_apply)
                                         {
                                             PluginContext.Log.Info(
-                                                $"Заказ {uiSplittedGroup.ParentOrderId} уже разделён по ФР на {string.Join(",", uiSplittedGroup.ChildOrderIds)}, оплачиваем дочерние заказы (запрос по заказу {uiOrderId})");
+                                                $"Заказ {splittedGroup.ParentOrderId} уже разделён по ФР на {string.Join(",", splittedGroup.ChildOrderIds)}, оплачиваем дочерние заказы (запрос по заказу {orderId})");
 
                                             // The first child is used only to build the cheque
                                             // additional info, and that info is passed for all
                                             // children.
-                                            var uiChildOrder = PluginContext.Operations.GetOrderById(uiSplittedGroup.ChildOrderIds[0]);
-                                            var uiChildOrderExternalData = new ExternalData
+                                            var firstChildOrder = PluginContext.Operations.GetOrderById(splittedGroup.ChildOrderIds[0]);
+                                            var splitGroupExternalData = new ExternalData
                                             {
-                                                MainOrderId = uiSplittedGroup.ParentOrderId,
+                                                MainOrderId = splittedGroup.ParentOrderId,
                                                 SplitByCashRegisters = true
                                             };
 
@@ -626,8 +626,8 @@ namespace Brarovo.Front.Api.TallaRel
                                             // has filled, to be sent.
                                             if (!ProcessSplitChildOrdersOnPayment(
                                                     request, response, body, operations,
-                                                    uiSplittedGroup.ChildOrderIds, uiChildOrderExternalData,
-                                                    SetChequeAdditionalInfo(body, uiChildOrder), ref cacheResult))
+                                                    splittedGroup.ChildOrderIds, splitGroupExternalData,
+                                                    SetChequeAdditionalInfo(body, firstChildOrder), ref cacheResult))
                                             {
                                                 successSend = true;
                                                 break;
@@ -639,15 +639,15 @@ namespace Brarovo.Front.Api.TallaRel
                                         // A recorded split group whose total differs from the
                                         // request is ignored. Payment continues on the order named
                                         // in the request.
-                                        if (uiSplittedGroup != null)
+                                        if (splittedGroup != null)
                                         {
                                             PluginContext.Log.Info(
-                                                $"Сумма запроса {body.sum} не равна сумме дочерних заказов {uiSplittedGroup.Sum} заказа {uiSplittedGroup.ParentOrderId}, ищем оплачиваемый дочерний заказ");
+                                                $"Сумма запроса {body.sum} не равна сумме дочерних заказов {splittedGroup.Sum} заказа {splittedGroup.ParentOrderId}, ищем оплачиваемый дочерний заказ");
                                         }
 
-                                        var order = uiOrder;
+                                        var order = requestedOrder;
                                         if (order == null)
-                                            order = PluginContext.Operations.GetOrderById(uiOrderId.Value);
+                                            order = PluginContext.Operations.GetOrderById(orderId.Value);
                                         var originOrder = order;
                                         // ValidateOrderState and ValidateOrderSum may replace
                                         // order through ref. originOrder keeps the order from the
@@ -774,7 +774,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             break;
                                         }
 
-                                        IOrder originOrderCopy = null;
+                                        IOrder newOrder = null;
                                         PluginContext.Log.Info(string.Format("data.sum {0} order.ResultSum {1}",
                                             body.sum, order.ResultSum));
                                         var prepay_sum = order.Payments.Where(x => x.IsPrepay).Sum(x => x.Sum);
@@ -797,20 +797,20 @@ namespace Brarovo.Front.Api.TallaRel
                                             if (!PluginSettings.Default.multi_entity_enabled)
                                                 throw new RefundNeededException(
                                                     "Раздельная оплата заказа не разрешена");
-                                            originOrderCopy = MoveProductItemToDestOrder(body, operations, order, originOrderCopy);
-                                            if (originOrderCopy != null)
+                                            newOrder = MoveProductItemToDestOrder(body, operations, order, newOrder);
+                                            if (newOrder != null)
                                                 PluginContext.Log.Info(
-                                                    $"Переносим продукты их заказа {order.Id} в новый заказ {originOrderCopy.Id}");
+                                                    $"Переносим продукты их заказа {order.Id} в новый заказ {newOrder.Id}");
                                         }
 
-                                        if (originOrderCopy != null)
+                                        if (newOrder != null)
                                         {
                                             // The link between the requested order and the new
                                             // order is saved in external data. From here on, order
                                             // refers to the new order.
-                                            ExternalDataHelper.SaveExternalData(body.order_id.Value, order, originOrderCopy);
-                                            uiOrderId = originOrderCopy.Id;
-                                            order = PluginContext.Operations.GetOrderById(originOrderCopy.Id);
+                                            ExternalDataHelper.SaveExternalData(body.order_id.Value, order, newOrder);
+                                            orderId = newOrder.Id;
+                                            order = PluginContext.Operations.GetOrderById(newOrder.Id);
                                         }
 
                                         var requestSum = body?.sum + body?.bonus_to_apply;
@@ -1428,45 +1428,45 @@ namespace Brarovo.Front.Api.TallaRel
 
                                     // The body is parsed outside the try, so a malformed body goes
                                     // to the outermost handlers.
-                                    var formBody = request.data.ToObject<Body>();
+                                    var body = request.data.ToObject<Body>();
 
                                     try
                                     {
-                                        var formOperations = PluginContext.Operations;
-                                        var formOrderId = formBody.order_id;
-                                        var formOrderCopy = PluginContext.Operations.TryGetOrderById(formOrderId.Value);
-                                        var formSplittedGroup = ExternalDataHelper.FindProcessedSplitGroup(
-                                            formOrderId.Value, formOrderCopy, formBody);
+                                        var operations = PluginContext.Operations;
+                                        var orderId = body.order_id;
+                                        var order = PluginContext.Operations.TryGetOrderById(orderId.Value);
+                                        var splittedGroup = ExternalDataHelper.FindProcessedSplitGroup(
+                                            orderId.Value, order, body);
                                         // A split already recorded for this order is handled as a
                                         // group through ProcessSplitChildOrders, and the order
                                         // from the request is not fiscalized itself.
-                                        if (formSplittedGroup != null)
+                                        if (splittedGroup != null)
                                         {
                                             PluginContext.Log.Info(
-                                                $"Заказ {formSplittedGroup.ParentOrderId} уже разделён по ФР на {string.Join(",", formSplittedGroup.ChildOrderIds)}, обрабатываем дочерние заказы (запрос по заказу {formOrderId})");
+                                                $"Заказ {splittedGroup.ParentOrderId} уже разделён по ФР на {string.Join(",", splittedGroup.ChildOrderIds)}, обрабатываем дочерние заказы (запрос по заказу {orderId})");
                                             // Unlike pay_order, a recorded split group whose total
                                             // differs from the request is refused with
                                             // RefundNeeded. There is no fallback to the requested
                                             // order.
-                                            if (formSplittedGroup.Sum != formBody.sum + formBody.bonus_to_apply)
+                                            if (splittedGroup.Sum != body.sum + body.bonus_to_apply)
                                             {
                                                 PluginContext.Log.Warn(
-                                                    $"Сумма в запросе {formBody.sum} (бонусы {formBody.bonus_to_apply}) не равна сумме дочерних заказов {formSplittedGroup.Sum}");
+                                                    $"Сумма в запросе {body.sum} (бонусы {body.bonus_to_apply}) не равна сумме дочерних заказов {splittedGroup.Sum}");
                                                 throw new RefundNeededException(
                                                     "Суммы не совпадают. Сумма запроса не равна сумме заказов после разделения по ФР.");
                                             }
 
-                                            var formChildOrder = PluginContext.Operations.GetOrderById(formSplittedGroup.ChildOrderIds[0]);
-                                            var formChildOrderExternalData = new ExternalData
+                                            var firstChildOrder = PluginContext.Operations.GetOrderById(splittedGroup.ChildOrderIds[0]);
+                                            var splitGroupExternalData = new ExternalData
                                             {
-                                                MainOrderId = formSplittedGroup.ParentOrderId,
+                                                MainOrderId = splittedGroup.ParentOrderId,
                                                 SplitByCashRegisters = true
                                             };
 
                                             if (!ProcessSplitChildOrders(
-                                                    request, response, formBody, formOperations,
-                                                    formSplittedGroup.ParentOrderId, formSplittedGroup.ChildOrderIds, formChildOrderExternalData,
-                                                    SetChequeAdditionalInfo(formBody, formChildOrder), ref cacheResult))
+                                                    request, response, body, operations,
+                                                    splittedGroup.ParentOrderId, splittedGroup.ChildOrderIds, splitGroupExternalData,
+                                                    SetChequeAdditionalInfo(body, firstChildOrder), ref cacheResult))
                                             {
                                                 successSend = true;
                                                 break;
@@ -1475,17 +1475,17 @@ namespace Brarovo.Front.Api.TallaRel
                                             break;
                                         }
 
-                                        if (formOrderCopy == null)
-                                            formOrderCopy = PluginContext.Operations.GetOrderById(formOrderId.Value);
+                                        if (order == null)
+                                            order = PluginContext.Operations.GetOrderById(orderId.Value);
                                         // Items are checked first, against this order alone with
                                         // no origin orders. The state and sum checks come after,
-                                        // and they may replace formOrderCopy through ref.
-                                        if (!ValidateRequestedItems(formBody, response, formOrderCopy, Array.Empty<IOrder>()))
+                                        // and they may replace order through ref.
+                                        if (!ValidateRequestedItems(body, response, order, Array.Empty<IOrder>()))
                                             break;
-                                        ValidateOrderState(formBody, request.id, response, formOperations, false, ref formOrderCopy);
-                                        ValidateOrderSum(formBody.sum, formBody.bonus_to_apply, ref formOrderCopy);
-                                        if (formOrderCopy.ReserveId.HasValue)
-                                            formOrderCopy = ValidateReserve(formOrderCopy);
+                                        ValidateOrderState(body, request.id, response, operations, false, ref order);
+                                        ValidateOrderSum(body.sum, body.bonus_to_apply, ref order);
+                                        if (order.ReserveId.HasValue)
+                                            order = ValidateReserve(order);
 
                                         // A payment type that doesn't print cheques has nothing to
                                         // fiscalize. The order is returned without any change.
@@ -1496,7 +1496,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                 orders = new List<Models.Order>
                                                 {
                                                     ConvertToOrder(
-                                                        PluginContext.Operations.GetOrderById(formOrderCopy.Id), null, null, false, false, null)
+                                                        PluginContext.Operations.GetOrderById(order.Id), null, null, false, false, null)
                                                 },
                                                 info = ""
                                             };
@@ -1508,35 +1508,35 @@ namespace Brarovo.Front.Api.TallaRel
                                         // exactly the requested total, gets no new cheque. The
                                         // plugin's payment is added if it is missing, and the
                                         // request is checked against the order's total.
-                                        if (formOrderCopy.IsFiscalizedBeforePayment
-                                            && (formOrderCopy.Status != OrderStatus.New || formOrderCopy.ResultSum == formBody.sum))
+                                        if (order.IsFiscalizedBeforePayment
+                                            && (order.Status != OrderStatus.New || order.ResultSum == body.sum))
                                         {
-                                            if (!formOrderCopy.Payments.Any(x => x.Type.Id == TallaRel.PaymentType?.Id && !x.IsPrepay))
+                                            if (!order.Payments.Any(x => x.Type.Id == TallaRel.PaymentType?.Id && !x.IsPrepay))
                                             {
-                                                ClearNotELSAVIAPayments(formOrderCopy);
-                                                formOrderCopy = SetPayments(request, formBody, formOperations, formOrderCopy.Id, null);
+                                                ClearNotELSAVIAPayments(order);
+                                                order = SetPayments(request, body, operations, order.Id, null);
                                             }
 
-                                            var fiscalizedDiscountSum = formOrderCopy.Payments.Where(x => x.IsProcessedAsDiscount).Sum(x => x.Sum);
+                                            var fiscalizedDiscountSum = order.Payments.Where(x => x.IsProcessedAsDiscount).Sum(x => x.Sum);
                                             // The sum must equal ResultSum minus payments
                                             // processed as discount. Example: ResultSum 1500 with
                                             // 200 processed as discount requires a sum of 1300,
                                             // and anything else is RefundNeeded.
-                                            if (formBody.sum != formOrderCopy.ResultSum - fiscalizedDiscountSum)
+                                            if (body.sum != order.ResultSum - fiscalizedDiscountSum)
                                             {
                                                 PluginContext.Log.Warn(string.Format(
                                                     "Сумма в запросе {0} не равна сумме заказа {1} (ResultSum={2}, DiscountSum={3})",
-                                                    formBody.sum, formOrderCopy.ResultSum - fiscalizedDiscountSum,
-                                                    formOrderCopy.ResultSum, fiscalizedDiscountSum));
+                                                    body.sum, order.ResultSum - fiscalizedDiscountSum,
+                                                    order.ResultSum, fiscalizedDiscountSum));
                                                 throw new RefundNeededException(
                                                     "Суммы не совпадают. Возможно двойное применение лояльности.");
                                             }
 
-                                            if (formBody != null && formBody.bonus_to_apply > 0)
+                                            if (body != null && body.bonus_to_apply > 0)
                                             {
-                                                SetLoyality(response, formBody, formOperations, formOrderCopy.Id, formOrderCopy,
-                                                    formBody?.bonus_to_apply ?? 0);
-                                                formOrderCopy = PluginContext.Operations.GetOrderById(formOrderCopy.Id);
+                                                SetLoyality(response, body, operations, order.Id, order,
+                                                    body?.bonus_to_apply ?? 0);
+                                                order = PluginContext.Operations.GetOrderById(order.Id);
                                             }
 
                                             response.data = new
@@ -1544,7 +1544,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                 orders = new List<Models.Order>
                                                 {
                                                     ConvertToOrder(
-                                                        PluginContext.Operations.GetOrderById(formOrderCopy.Id), null, null, false, false, null)
+                                                        PluginContext.Operations.GetOrderById(order.Id), null, null, false, false, null)
                                                 },
                                                 info = ""
                                             };
@@ -1552,76 +1552,76 @@ namespace Brarovo.Front.Api.TallaRel
                                             break;
                                         }
 
-                                        formOperations.ChangeOrderComment("ElsaviaTipsPayment",
-                                            PluginContext.Operations.GetOrderById(formOrderCopy.Id),
+                                        operations.ChangeOrderComment("ElsaviaTipsPayment",
+                                            PluginContext.Operations.GetOrderById(order.Id),
                                             CredentialsHelper.GetCredentials(null, false));
                                         response.data = new { };
 
-                                        IOrder originOrderCopy = null;
+                                        IOrder newOrder = null;
                                         PluginContext.Log.Info(string.Format("data.sum {0} order.ResultSum {1}",
-                                            formBody.sum, formOrderCopy.ResultSum));
-                                        var prepay_sum = formOrderCopy.Payments.Where(x => x.IsPrepay).Sum(x => x.Sum);
-                                        var discount_sum = formOrderCopy.Payments.Where(x => x.IsProcessedAsDiscount).Sum(x => x.Sum);
-                                        var need_pay = formOrderCopy.ResultSum
-                                                       - formBody.bonus_to_apply
+                                            body.sum, order.ResultSum));
+                                        var prepay_sum = order.Payments.Where(x => x.IsPrepay).Sum(x => x.Sum);
+                                        var discount_sum = order.Payments.Where(x => x.IsProcessedAsDiscount).Sum(x => x.Sum);
+                                        var need_pay = order.ResultSum
+                                                       - body.bonus_to_apply
                                                        - prepay_sum - discount_sum;
                                         // The same partial-payment rule as pay_order applies:
                                         // listed items plus a sum below what is owed move those
                                         // items to a new order.
-                                        if (formBody.sum < need_pay && formBody.items != null)
+                                        if (body.sum < need_pay && body.items != null)
                                         {
                                             if (!PluginSettings.Default.multi_entity_enabled)
                                                 throw new RefundNeededException(
                                                     "Раздельная оплата заказа не разрешена");
-                                            originOrderCopy = MoveProductItemToDestOrder(formBody, formOperations, formOrderCopy, originOrderCopy);
-                                            if (originOrderCopy != null)
+                                            newOrder = MoveProductItemToDestOrder(body, operations, order, newOrder);
+                                            if (newOrder != null)
                                                 PluginContext.Log.Info(
-                                                    $"Переносим продукты их заказа {formOrderCopy.Id} в новый заказ {originOrderCopy.Id}");
+                                                    $"Переносим продукты их заказа {order.Id} в новый заказ {newOrder.Id}");
                                         }
 
-                                        if (originOrderCopy != null)
+                                        if (newOrder != null)
                                         {
-                                            ExternalDataHelper.SaveExternalData(formBody.order_id.Value, formOrderCopy, originOrderCopy);
-                                            formOrderId = originOrderCopy.Id;
-                                            formOrderCopy = PluginContext.Operations.GetOrderById(originOrderCopy.Id);
+                                            ExternalDataHelper.SaveExternalData(body.order_id.Value, order, newOrder);
+                                            orderId = newOrder.Id;
+                                            order = PluginContext.Operations.GetOrderById(newOrder.Id);
                                         }
 
                                         var additionalInfo =
-                                            SetChequeAdditionalInfo(formBody, formOrderCopy);
-                                        var formNeedToSplitBeforePayment = PluginContext.Operations.NeedToSplitOrderBeforePayment(formOperations.GetOrderById(formOrderCopy.Id));
+                                            SetChequeAdditionalInfo(body, order);
+                                        var needToSplitBeforePayment = PluginContext.Operations.NeedToSplitOrderBeforePayment(operations.GetOrderById(order.Id));
 
-                                        if (formNeedToSplitBeforePayment.CheckSplitRequiredResult == CheckSplitRequiredResult.NeedToSplit
+                                        if (needToSplitBeforePayment.CheckSplitRequiredResult == CheckSplitRequiredResult.NeedToSplit
                                             ||
-                                            formNeedToSplitBeforePayment.CheckSplitRequiredResult ==
+                                            needToSplitBeforePayment.CheckSplitRequiredResult ==
                                             CheckSplitRequiredResult.AlreadySplitted)
                                         {
                                             PluginContext.Log.Info("CheckSplitRequired");
 
                                             // Bonuses are refused before the split, as in
                                             // pay_order.
-                                            if (formBody.bonus_to_apply > 0)
+                                            if (body.bonus_to_apply > 0)
                                             {
                                                 throw new RefundNeededException(
                                                     "Нельзя списывать бонусы в заказе на 2 юрлица");
                                             }
 
                                             var externalData = PluginContext.Operations.TryGetOrderExternalDataByKey(
-                                                    PluginContext.Operations.GetOrderById(formOrderCopy.Id), "elsaviaSplitPaymentData");
-                                            var splittedOrders = formOperations.SplitOrderBetweenCashRegisters(
-                                                PluginContext.Operations.GetOrderById(formOrderCopy.Id),
+                                                    PluginContext.Operations.GetOrderById(order.Id), "elsaviaSplitPaymentData");
+                                            var splittedOrders = operations.SplitOrderBetweenCashRegisters(
+                                                PluginContext.Operations.GetOrderById(order.Id),
                                                 CredentialsHelper.GetCredentials());
 
-                                            ExternalDataHelper.SaveExternalData(formOrderCopy, externalData, splittedOrders);
+                                            ExternalDataHelper.SaveExternalData(order, externalData, splittedOrders);
 
                                             var childOrderExternalData = new ExternalData
                                             {
-                                                MainOrderId = formOrderCopy.Id,
+                                                MainOrderId = order.Id,
                                                 SplitByCashRegisters = true
                                             };
 
                                             if (!ProcessSplitChildOrders(
-                                                    request, response, formBody, formOperations,
-                                                    formOrderCopy.Id, splittedOrders.Select(x => x.Id).ToList(), childOrderExternalData,
+                                                    request, response, body, operations,
+                                                    order.Id, splittedOrders.Select(x => x.Id).ToList(), childOrderExternalData,
                                                     additionalInfo, ref cacheResult))
                                             {
                                                 successSend = true;
@@ -1632,53 +1632,53 @@ namespace Brarovo.Front.Api.TallaRel
                                         }
 
                                         var prepaidGuids = new HashSet<Guid>(
-                                            formOrderCopy.Payments.Select(x => x.Id));
+                                            order.Payments.Select(x => x.Id));
                                         // Payments are set only when no non-prepay payment of the
                                         // plugin's type exists yet. A repeated intent for the same
                                         // order therefore doesn't add a second one.
-                                        if (formOrderCopy.Payments.Any(x => x.Type.Id == TallaRel.PaymentType?.Id && !x.IsPrepay) == false)
+                                        if (order.Payments.Any(x => x.Type.Id == TallaRel.PaymentType?.Id && !x.IsPrepay) == false)
                                         {
-                                            ClearNotELSAVIAPayments(formOrderCopy);
-                                            formOrderCopy = SetPayments(request, formBody, formOperations, formOrderCopy.Id, formNeedToSplitBeforePayment.PointOfSale?.Name);
+                                            ClearNotELSAVIAPayments(order);
+                                            order = SetPayments(request, body, operations, order.Id, needToSplitBeforePayment.PointOfSale?.Name);
                                         }
 
                                         // The order is re-read so the bonus step and the sum check
                                         // work on the current payments.
-                                        formOrderCopy = PluginContext.Operations.GetOrderById(formOrderCopy.Id);
-                                        if (formBody != null && formBody.bonus_to_apply > 0)
+                                        order = PluginContext.Operations.GetOrderById(order.Id);
+                                        if (body != null && body.bonus_to_apply > 0)
                                         {
-                                            SetLoyality(response, formBody, formOperations, formOrderCopy.Id, formOrderCopy,
-                                                formBody?.bonus_to_apply ?? 0);
+                                            SetLoyality(response, body, operations, order.Id, order,
+                                                body?.bonus_to_apply ?? 0);
 
-                                            formOrderCopy = PluginContext.Operations.GetOrderById(formOrderCopy.Id);
+                                            order = PluginContext.Operations.GetOrderById(order.Id);
                                         }
 
-                                        var elsaviaPayment = formOrderCopy.Payments.
+                                        var elsaviaPayment = order.Payments.
                                             FirstOrDefault(x => x.Type.Id == TallaRel.PaymentType?.Id);
 
-                                        if (formOrderCopy.Payments.
-                                                Sum(a => a.Sum) >= formOrderCopy.ResultSum)
+                                        if (order.Payments.
+                                                Sum(a => a.Sum) >= order.ResultSum)
                                         {
-                                            PluginContext.Log.Info($"PrintFiscalChequeBeforePaymentOrder {formOrderCopy.Id} {formOrderCopy.Number}");
+                                            PluginContext.Log.Info($"PrintFiscalChequeBeforePaymentOrder {order.Id} {order.Number}");
                                             try
                                             {
                                                 // Without point-of-sale data, OFD support is
                                                 // assumed. The cheque is printed only with OFD
                                                 // support and never for delivery orders, but the
                                                 // answer lists the order in every case.
-                                                bool isOfdSupported = formNeedToSplitBeforePayment.PointOfSale?.CashRegister?.IsOfdSupported ?? true;
+                                                bool isOfdSupported = needToSplitBeforePayment.PointOfSale?.CashRegister?.IsOfdSupported ?? true;
                                                 PluginContext.Log.Info($"isOfdSupported {isOfdSupported}");
-                                                if (isOfdSupported && !(formOrderCopy is IDeliveryOrder))
-                                                    formOperations.PrintFiscalChequeBeforePaymentOrder(
-                                                        PluginContext.Operations.GetOrderById(formOrderCopy.Id), true,
+                                                if (isOfdSupported && !(order is IDeliveryOrder))
+                                                    operations.PrintFiscalChequeBeforePaymentOrder(
+                                                        PluginContext.Operations.GetOrderById(order.Id), true,
                                                         CredentialsHelper.GetCredentials(null, true), additionalInfo);
-                                                PluginContext.Log.Info($"orderId {formOrderCopy.Id} LastChangedTerminalId  {PluginContext.Operations.GetOrderById(formOrderCopy.Id).LastChangedTerminalId}");
+                                                PluginContext.Log.Info($"orderId {order.Id} LastChangedTerminalId  {PluginContext.Operations.GetOrderById(order.Id).LastChangedTerminalId}");
                                                 response.data = new
                                                 {
                                                     orders = new List<Models.Order>
                                                     {
                                                         ConvertToOrder(
-                                                            PluginContext.Operations.GetOrderById(formOrderCopy.Id), null, null, false, false, null)
+                                                            PluginContext.Operations.GetOrderById(order.Id), null, null, false, false, null)
                                                     },
                                                     info = ""
                                                 };
@@ -1688,7 +1688,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                 // As in pay_order, the payments added by this
                                                 // request are removed before the error is mapped to
                                                 // a code.
-                                                ClearPaymentsAddedInRequest(formOrderCopy.Id, prepaidGuids);
+                                                ClearPaymentsAddedInRequest(order.Id, prepaidGuids);
                                                 string message = Helper.GetPaymentActionFailedMessage(ex);
                                                 PluginContext.Log.Error(
                                                     "Во время фискализации произошла ошибка: " + message);
@@ -1701,7 +1701,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             catch (NotAvailableException ex)
                                             {
                                                 PluginContext.Log.Info("Во время фискализации произошла ошибка:" + ex.Message);
-                                                ClearPaymentsAddedInRequest(formOrderCopy.Id, prepaidGuids);
+                                                ClearPaymentsAddedInRequest(order.Id, prepaidGuids);
                                                 throw;
                                             }
                                             catch (EntityAlreadyInUseException)
@@ -1717,7 +1717,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             catch (ConstraintViolationException ex)
                                             {
                                                 ErrorLog.Write("Не удалось фискализировать заказ", ex);
-                                                ClearPaymentsAddedInRequest(formOrderCopy.Id, prepaidGuids);
+                                                ClearPaymentsAddedInRequest(order.Id, prepaidGuids);
                                                 if (Helper.IsCafeSessionClosed(ex))
                                                 {
                                                     response.success = false;
@@ -1731,7 +1731,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             catch (BeforeProceedOrderPaymentOperationException ex)
                                             {
                                                 ErrorLog.Write(ex);
-                                                ClearPaymentsAddedInRequest(formOrderCopy.Id, prepaidGuids);
+                                                ClearPaymentsAddedInRequest(order.Id, prepaidGuids);
                                                 throw new PaymentRetryLaterException(
                                                     "Касса отклонила операцию. Проверьте сообщение на экране кассы и устраните причину");
                                             }
@@ -1749,7 +1749,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             }
                                         }
                                         else
-                                            PluginContext.Log.Info("Skip PayOrder. Payments.Sum(a => a.Sum): " + formOrderCopy.Payments.Sum(a => a.Sum));
+                                            PluginContext.Log.Info("Skip PayOrder. Payments.Sum(a => a.Sum): " + order.Payments.Sum(a => a.Sum));
                                     }
                                     catch (ConstraintViolationException ex)
                                     {
@@ -1805,9 +1805,9 @@ namespace Brarovo.Front.Api.TallaRel
                                     {
                                         ErrorLog.Write(ex);
                                         if (ex is EntityAlreadyInUseException) ex = new EntityAlreadyInUseException("Заказ заблокирован");
-                                        var intentErrorOrder = PluginContext.Operations.TryGetOrderById(formBody?.order_id ?? Guid.Empty);
+                                        var intentErrorOrder = PluginContext.Operations.TryGetOrderById(body?.order_id ?? Guid.Empty);
                                         var intentSplittedOrdersIds =
-                                            ExternalDataHelper.HandleSplittedOrders(formBody?.order_id, intentErrorOrder, ex);
+                                            ExternalDataHelper.HandleSplittedOrders(body?.order_id, intentErrorOrder, ex);
 
                                         // Unlike pay_order, any split child ids found count as
                                         // success here, whatever the children's status.
