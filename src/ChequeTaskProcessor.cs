@@ -105,12 +105,12 @@ namespace Brarovo.Front.Api.TallaRel
                                           chequeTask.CashierId,
                                           chequeTask.CashierName);
                                 }
-                                catch (OperationCanceledException des)
+                                catch (OperationCanceledException ex)
                                 {
                                     // If the cashier confirms a manual return, the cancellation is
                                     // dropped and the cheque goes on. Otherwise it is rethrown and
                                     // the cheque is stopped.
-                                    var ok = Websocket.ConfirmManualReturn(order.Id, prepay.Sum, viewManager, des.Message);
+                                    var ok = Websocket.ConfirmManualReturn(order.Id, prepay.Sum, viewManager, ex.Message);
 
                                     if (!ok)
                                     {

@@ -26,7 +26,7 @@ namespace Brarovo.Front.Api.TallaRel
         /// GetConsumingEnumerable blocks until items arrive and ends only when the collection is
         /// marked complete for adding.
         /// </summary>
-        internal static void HandleFisсalOrders()
+        internal static void HandleFiscalOrders()
         {
               
             Task.Run(() =>

@@ -62,11 +62,11 @@ namespace Brarovo.Front.Api.TallaRel.Clients
             {
                 PluginContext.Log.Error(ex.ToString());
                 using var errorResponse = ex.Response;
-                var webResponse = errorResponse?.GetResponseStream();
+                var responseStream = errorResponse?.GetResponseStream();
 
-                if (webResponse != null)
+                if (responseStream != null)
                 {
-                    using var reader = new StreamReader(webResponse);
+                    using var reader = new StreamReader(responseStream);
                     error = reader.ReadToEnd();
                     PluginContext.Log.Error(error);
                     // Only bodies starting with '{' are parsed as JSON; without errorCode the raw
@@ -117,10 +117,10 @@ namespace Brarovo.Front.Api.TallaRel.Clients
             {
                 PluginContext.Log.Error(ex.ToString());
                 using var errorResponse = ex.Response;
-                var webResponse = errorResponse?.GetResponseStream();
-                if (webResponse != null)
+                var responseStream = errorResponse?.GetResponseStream();
+                if (responseStream != null)
                 {
-                    using var reader = new StreamReader(webResponse);
+                    using var reader = new StreamReader(responseStream);
                     error = reader.ReadToEnd();
                     PluginContext.Log.Error(error);
                     if (error.StartsWith("{"))

@@ -89,11 +89,11 @@ namespace Brarovo.Front.Api.TallaRel.Clients
         /// Send POST-request to APIServer
         /// </summary>
         /// <param name="request">RequestBody</param>
-        /// <param name="path">Path to the server</param>
+        /// <param name="url">URL of the request</param>
         /// <param name="error">Error message</param>
         /// <param name="method">Method (POST, PUT, DELETE)</param>
         /// <param name="auth">Is token needed</param>
-        private static string POST(object request, string path, out string error, string method = "POST", bool auth = true)
+        private static string POST(object request, string url, out string error, string method = "POST", bool auth = true)
         {
             // Every failure returns null with error set, so callers check error instead of
             // catching.
@@ -108,7 +108,6 @@ namespace Brarovo.Front.Api.TallaRel.Clients
                     Formatting = Formatting.Indented
                 });
 
-                string url = path;
 
                 WebClient client = new WebClient();
                 client.Headers.Add("Content-Type", "application/json");

@@ -117,10 +117,10 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
                     {
                         PluginContext.Log.Info($"Нашли для {orderId} родителя {result.MainOrderId}");
 
-                        var pr = GetParent(result.MainOrderId);
-                        if (pr.HasValue)
+                        var ancestorId = GetParent(result.MainOrderId);
+                        if (ancestorId.HasValue)
                         {
-                            return pr;
+                            return ancestorId;
                         }
 
                         return result.MainOrderId;
@@ -152,12 +152,12 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
                     return null;
                 }
                 PluginContext.Log.Info($"Нашли для {orderId} родителя {parentId}");
-                var forchain = TallaRel.OrderExternalData.FirstOrDefault(kvp =>
+                var parentEntry = TallaRel.OrderExternalData.FirstOrDefault(kvp =>
                     kvp.Value.SplittedOrdersIds.Contains(parentId) || kvp.Value.ChildOrders.Contains(parentId));
-                if (!forchain.Equals(default(KeyValuePair<Guid, ExternalData>)) && forchain.Value?.MainOrderId != Guid.Empty)
+                if (!parentEntry.Equals(default(KeyValuePair<Guid, ExternalData>)) && parentEntry.Value?.MainOrderId != Guid.Empty)
                 {
                     PluginContext.Log.Info($"Нашли для РОДИТЕЛЯ {parentId} родиителя {orderExternalData.Value?.MainOrderId}");
-                    return forchain.Value?.MainOrderId ?? parentId;
+                    return parentEntry.Value?.MainOrderId ?? parentId;
                 }
                 return parentId;
                 
@@ -172,9 +172,9 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
         /// </summary>
         public static IOrder GetChildOrder(Guid orderId, Models.Body data)
         {
-            if (TallaRel.OrderExternalData.TryGetValue(orderId, out var Model))
+            if (TallaRel.OrderExternalData.TryGetValue(orderId, out var externalData))
             {
-                foreach (var childOrderId in Model.ChildOrders)
+                foreach (var childOrderId in externalData.ChildOrders)
                 {
                     PluginContext.Log.Info("Ищем дочерние заказы");
                     var childOrder = PluginContext.Operations.TryGetOrderById(childOrderId);

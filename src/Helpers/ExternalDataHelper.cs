@@ -165,7 +165,7 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
             return selected;
         }
 
-        public static Brarovo.Front.Api.Data.Orders.IOrder GetChildOrder(Guid orderId, Body data)
+        public static IOrder GetChildOrder(Guid orderId, Body data)
         {
             PluginContext.Log.Info($"GetChildOrder: searching in tree of order {orderId}, data.sum={data.sum}");
             var ordersToCheck = TraverseOrders(orderId).ToList();
@@ -413,9 +413,9 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
 
                     // Merges with what the order already holds, so links written directly since
                     // the file save are kept.
-                    var anExternalData = PluginContext.Operations.TryGetOrderExternalDataByKey(order, "elsaviaSplitPaymentData");
+                    var externalDataAsString = PluginContext.Operations.TryGetOrderExternalDataByKey(order, "elsaviaSplitPaymentData");
                     var merged = PendingExternalDataStore.Merge(
-                        anExternalData == null ? null : JsonConvert.DeserializeObject<ExternalData>(anExternalData),
+                        externalDataAsString == null ? null : JsonConvert.DeserializeObject<ExternalData>(externalDataAsString),
                         pending.Data);
 
                     PluginContext.Operations.AddOrderExternalData(
@@ -451,17 +451,17 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
             string externalDataAsString,
             IReadOnlyList<IOrder> orders)
         {
-            var aneExternalData = externalDataAsString == null
+            var externalData = externalDataAsString == null
                 ? new ExternalData()
                 : JsonConvert.DeserializeObject<ExternalData>(externalDataAsString);
 
             // Only the cache is updated here, not the order. Repeated calls can append the same
             // ids again. GetDirectChildren and FindSplitChildOrderIds de-duplicate when reading.
-            aneExternalData.SplittedOrdersIds.AddRange(orders
+            externalData.SplittedOrdersIds.AddRange(orders
                 .Select(a => a.Id)
                 .ToList());
 
-            TallaRel.OrderExternalData[order.Id] = aneExternalData;
+            TallaRel.OrderExternalData[order.Id] = externalData;
         }
 
         public static void SaveExternalData(Guid order_id, IOrder order, IOrder dest_order)
@@ -472,17 +472,17 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
                 // result.
                 var data = PluginContext.Operations.TryGetOrderExternalDataByKey(PluginContext.Operations.GetOrderById(order.Id), "elsaviaSplitPaymentData");
 
-                var aneExternalData = data == null ? new ExternalData() : JsonConvert.DeserializeObject<ExternalData>(data);
-                aneExternalData.ChildOrders.Add(dest_order.Id);
+                var externalData = data == null ? new ExternalData() : JsonConvert.DeserializeObject<ExternalData>(data);
+                externalData.ChildOrders.Add(dest_order.Id);
                 PluginContext.Operations.AddOrderExternalData("elsaviaSplitPaymentData",
                     new ExternalDataItem(
-                        JsonConvert.SerializeObject(aneExternalData),
+                        JsonConvert.SerializeObject(externalData),
                         isPublic: true),
                     PluginContext.Operations.GetOrderById(order.Id),
                     CredentialsHelper.GetCredentials());
 
                 // Обновляем кэш соответственно
-                TallaRel.OrderExternalData[order.Id] = aneExternalData;
+                TallaRel.OrderExternalData[order.Id] = externalData;
 
                 // И выставляем линк в сторону родителя
                 AddMainOrderIdToChild(dest_order, order.Id);
@@ -492,16 +492,16 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
         public static void AddMainOrderIdToChild(IOrder order, Guid parentId)
         {
             // Read-modify-write keeps the child's other fields and replaces only MainOrderId.
-            var anExternalData = PluginContext.Operations.TryGetOrderExternalDataByKey(PluginContext.Operations.GetOrderById(order.Id), "elsaviaSplitPaymentData");
-            var aneExternalData = anExternalData == null ? new ExternalData() : JsonConvert.DeserializeObject<ExternalData>(anExternalData);
-            aneExternalData.MainOrderId = parentId;
+            var externalDataAsString = PluginContext.Operations.TryGetOrderExternalDataByKey(PluginContext.Operations.GetOrderById(order.Id), "elsaviaSplitPaymentData");
+            var externalData = externalDataAsString == null ? new ExternalData() : JsonConvert.DeserializeObject<ExternalData>(externalDataAsString);
+            externalData.MainOrderId = parentId;
             PluginContext.Operations.AddOrderExternalData("elsaviaSplitPaymentData",
                 new ExternalDataItem(
-                    JsonConvert.SerializeObject(aneExternalData),
+                    JsonConvert.SerializeObject(externalData),
                     isPublic: true),
                 PluginContext.Operations.GetOrderById(order.Id),
                 CredentialsHelper.GetCredentials());
-            TallaRel.OrderExternalData[order.Id] = aneExternalData;
+            TallaRel.OrderExternalData[order.Id] = externalData;
         }
 
         public static List<Guid> FindSplitChildOrderIds(Guid parentOrderId)

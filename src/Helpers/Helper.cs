@@ -223,21 +223,21 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
 
                     else if (orderItem is IOrderCompoundItem)
                     {
-                        var product = orderItem as IOrderCompoundItem;
+                        var compoundItem = orderItem as IOrderCompoundItem;
 
 
-                        if (product.PrimaryComponent != null)
+                        if (compoundItem.PrimaryComponent != null)
                         {
                             // Each component gets its own line with its own price but the amount
                             // of the whole compound item.
                             result.Add(new CardItem
                             {
-                                productId = product.PrimaryComponent.Product.Id,
-                                price = product.PrimaryComponent.Price,
+                                productId = compoundItem.PrimaryComponent.Product.Id,
+                                price = compoundItem.PrimaryComponent.Price,
                                 type = "Compound",
-                                amount = product.Amount,
-                                id = product.PrimaryComponent.Id,
-                                modifiers = product.PrimaryComponent.Modifiers.Count == 0 ? null : product.PrimaryComponent.Modifiers.Select(x =>
+                                amount = compoundItem.Amount,
+                                id = compoundItem.PrimaryComponent.Id,
+                                modifiers = compoundItem.PrimaryComponent.Modifiers.Count == 0 ? null : compoundItem.PrimaryComponent.Modifiers.Select(x =>
                                     new CardModifier
                                     {
                                         productId = x.Product.Id,
@@ -248,16 +248,16 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
                                     }).ToList()
                             });
                         }
-                        if (product.SecondaryComponent != null)
+                        if (compoundItem.SecondaryComponent != null)
                         {
                             result.Add(new CardItem
                             {
-                                productId = product.SecondaryComponent.Product.Id,
-                                price = product.SecondaryComponent.Price,
+                                productId = compoundItem.SecondaryComponent.Product.Id,
+                                price = compoundItem.SecondaryComponent.Price,
                                 type = "Compound",
-                                amount = product.Amount,
-                                id = product.SecondaryComponent.Id,
-                                modifiers = product.SecondaryComponent.Modifiers.Count == 0 ? null : product.SecondaryComponent.Modifiers.Select(x =>
+                                amount = compoundItem.Amount,
+                                id = compoundItem.SecondaryComponent.Id,
+                                modifiers = compoundItem.SecondaryComponent.Modifiers.Count == 0 ? null : compoundItem.SecondaryComponent.Modifiers.Select(x =>
                                     new CardModifier
                                     {
                                         productId = x.Product.Id,
@@ -270,7 +270,7 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
                         }
                         // Common modifiers become separate "Compound" lines with their own amount
                         // and no nested modifiers.
-                        foreach (var modificator in product.CommonModifiers)
+                        foreach (var modificator in compoundItem.CommonModifiers)
                         {
                             result.Add(new CardItem
                             {
@@ -285,7 +285,7 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
                     }
                     else
                     {
-                        PluginContext.Log.Info(orderItem.Id.ToString() + " " + orderItem.GetType().FullName.ToString());
+                        PluginContext.Log.Info(orderItem.Id.ToString() + " " + orderItem.GetType().FullName);
                     }
                 }
 
@@ -309,7 +309,7 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
                 // 20 pixels per module. ECC level Q lets a code with about a quarter of it damaged
                 // still be read. The image is passed on as GIF bytes.
                 using Bitmap qrCodeImage = qrCode.GetGraphic(20);
-                qrCodeImage.Save(ms, System.Drawing.Imaging.ImageFormat.Gif);
+                qrCodeImage.Save(ms, ImageFormat.Gif);
                 var gifBytes = ms.ToArray();
                 CustomerQr.Show(Settings.Default.before_qr_text, sum, gifBytes);
 

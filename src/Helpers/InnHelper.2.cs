@@ -54,14 +54,14 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
             // case-insensitive. Entries without '|' are skipped, and parts after the second are
             // ignored. The inn part is returned untrimmed: "Bar | 123" matches "bar" and returns "
             // 123".
-            foreach (var balanceMenu in Settings.Default.pos_inn)
+            foreach (var entry in Settings.Default.pos_inn)
             {
-                var parts = balanceMenu.Split('|');
+                var parts = entry.Split('|');
                 if (parts.Length >= 2 && string.Equals(parts[0].Trim(), name.Trim(), StringComparison.OrdinalIgnoreCase))
                 {
-                    var r = parts[1];
-                    PluginContext.Log.Info($"Get inn for: {name} inn {r}");
-                    return r;
+                    var inn = parts[1];
+                    PluginContext.Log.Info($"Get inn for: {name} inn {inn}");
+                    return inn;
                 }
             }
 
@@ -73,9 +73,9 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
             if (string.IsNullOrEmpty(inn))
                 return false;
 
-            foreach (var balanceMenu in Settings.Default.pos_inn)
+            foreach (var entry in Settings.Default.pos_inn)
             {
-                var parts = balanceMenu.Split('|');
+                var parts = entry.Split('|');
 
                 // Here the inn part is trimmed before comparing, so an inn returned with
                 // surrounding spaces still counts as existing.

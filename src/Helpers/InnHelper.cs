@@ -47,9 +47,9 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
         private static string GetInnInternal(string name)
         {
             if (string.IsNullOrEmpty(name)) return null;
-            foreach (var n in Settings.Default.pos_inn)
+            foreach (var entry in Settings.Default.pos_inn)
             {
-                var pair = n.Split('|');
+                var pair = entry.Split('|');
                 // Entries without '|' are skipped. Names are compared trimmed and
                 // case-insensitively, and the first match wins. The returned tax number is not
                 // trimmed.
@@ -66,9 +66,9 @@ namespace Brarovo.Front.Api.TallaRel.Helpers
         public static bool InnExists(string inn)
         {
             if (string.IsNullOrEmpty(inn)) return false;
-            foreach (var n in Settings.Default.pos_inn)
+            foreach (var entry in Settings.Default.pos_inn)
             {
-                var pair = n.Split('|');
+                var pair = entry.Split('|');
                 // Tax numbers are compared trimmed and case-insensitively. An empty or null value
                 // is never reported as existing.
                 if (pair.Length >= 2 && string.Equals(pair[1].Trim(), inn.Trim(), StringComparison.OrdinalIgnoreCase))

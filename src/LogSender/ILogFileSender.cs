@@ -13,6 +13,6 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
     internal interface ILogFileSender : ILogSender
     {
         Task<LogSendResult> SendFilesByRequest(IEnumerable<(Func<Stream>, string)> streams, string crmId, string requestId, GetLogFilesFromPluginRequestData requestData);
-        Task<LogSendResult> SendFilesByRequest(IEnumerable<(byte[], string)> streams, string crmId, string requestId, GetLogFilesFromPluginRequestData requestData);
+        Task<LogSendResult> SendFilesByRequest(IEnumerable<(byte[], string)> files, string crmId, string requestId, GetLogFilesFromPluginRequestData requestData);
     }
 }

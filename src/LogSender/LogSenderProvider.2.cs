@@ -33,16 +33,15 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
 
 		public async static Task SendLogFilesByRequest(Request request)
 		{
-			var requestData = ((JToken)request.data)?.ToObject<GetLogFilesFromPluginRequestData>();
+			var requestData = request.data?.ToObject<GetLogFilesFromPluginRequestData>();
 			if (requestData is null)
 			{
 				throw new ArgumentException("Data in request is empty");
 			}
 
 			DateTime today = DateTime.Today;
-			IEnumerable<(Func<Stream> OpenStream, string Name)> fs = GetFilesStreamsToSend(requestData, today);
 
-			await SendFilesToSenders(fs, request.pos_id, request.id, requestData);
+			await SendFilesToSenders(GetFilesStreamsToSend(requestData, today), request.pos_id, request.id, requestData);
 		}
 
 		private static IEnumerable<(Func<Stream> OpenStream, string Name)> GetFilesStreamsToSend(GetLogFilesFromPluginRequestData requestData, DateTime today)
@@ -128,13 +127,13 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
 			DateTime date = (requestData?.date ?? today).Date;
 			bool isByDate = date != today;
 
-			string p = isByDate ? $"{date:yyyy-MM-dd}-" : null;
-			string e = isByDate ? ".zip" : ".log";
+			string prefix = isByDate ? $"{date:yyyy-MM-dd}-" : null;
+			string extension = isByDate ? ".zip" : ".log";
 			if (logNames is not null && logNames.Any())
 			{
 				foreach (string logName in logNames.Distinct())
 				{
-					if (TryGetLogFilePath(files, p, logName, e, out string logFilePath))
+					if (TryGetLogFilePath(files, prefix, logName, extension, out string logFilePath))
 					{
 						yield return (FilePath: logFilePath, IsArchived: isByDate);
 					}
@@ -144,7 +143,7 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
 			if (logType.HasFlag(LogRequestTypes.Plugin))
 			{
 
-				if (TryGetLogFilePath(files, p, PLUGIN_LOG_NAME, e, out string pluginLogPath))
+				if (TryGetLogFilePath(files, prefix, PLUGIN_LOG_NAME, extension, out string pluginLogPath))
 				{
 					yield return (FilePath: pluginLogPath, IsArchived: isByDate);
 				}
@@ -152,21 +151,21 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
 
 			if (logType.HasFlag(LogRequestTypes.CashServer))
 			{
-				if (TryGetLogFilePath(files, p, CASH_SERVER_LOG_NAME, e, out string cashServerLogPath))
+				if (TryGetLogFilePath(files, prefix, CASH_SERVER_LOG_NAME, extension, out string cashServerLogPath))
 				{
 					yield return (FilePath: cashServerLogPath, IsArchived: isByDate);
 				}
 			}
 			if (logType.HasFlag(LogRequestTypes.Api))
 			{
-				if (TryGetLogFilePath(files, p, API_LOG_NAME + e, e, out string apiLogPath))
+				if (TryGetLogFilePath(files, prefix, API_LOG_NAME + extension, extension, out string apiLogPath))
 				{
 					yield return (FilePath: apiLogPath, IsArchived: isByDate);
 				}
 			}
 			if (logType.HasFlag(LogRequestTypes.Error))
 			{
-				if (TryGetLogFilePath(files, p, ERROR_LOG_NAME + e, e, out string errorLogPath))
+				if (TryGetLogFilePath(files, prefix, ERROR_LOG_NAME + extension, extension, out string errorLogPath))
 				{
 					yield return (FilePath: errorLogPath, IsArchived: isByDate);
 				}
@@ -264,7 +263,7 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
 
 		public async static Task SendLogTextByRequest(Request request)
 		{
-			var requestData = ((JToken)request.data)?.ToObject<GetLogTextFromPluginRequestData>();
+			var requestData = request.data?.ToObject<GetLogTextFromPluginRequestData>();
 			if (requestData is null)
 			{
 				throw new ArgumentException("Data in request is empty");

@@ -51,7 +51,7 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
         public static async Task SendLogFilesByRequest(Request request)
         {
             // Null data throws ArgumentException before any file is searched.
-            GetLogFilesFromPluginRequestData requestData = ((JToken)request.data)?.ToObject<GetLogFilesFromPluginRequestData>();
+            GetLogFilesFromPluginRequestData requestData = request.data?.ToObject<GetLogFilesFromPluginRequestData>();
             if (requestData == null)
                 throw new ArgumentException("Data in request is empty");
 
@@ -302,18 +302,18 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
         private static bool TryGetLogFilePath(string[] files, string prefix, string fileName, string extension,
             out string logFilePath)
         {
-            string lgFileName = null;
+            string path = null;
 
             if (string.IsNullOrEmpty(prefix))
-                lgFileName = files.FirstOrDefault(x =>
+                path = files.FirstOrDefault(x =>
                     Path.GetFileName(x).Contains(fileName) && Path.GetFileName(x).EndsWith(extension));
             else
-                lgFileName = files.FirstOrDefault(x =>
+                path = files.FirstOrDefault(x =>
                     Path.GetFileName(x).StartsWith(prefix) && Path.GetFileName(x).Contains(fileName) &&
                     Path.GetFileName(x).EndsWith(extension));
 
-            logFilePath = lgFileName;
-            if (lgFileName == null)
+            logFilePath = path;
+            if (path == null)
             {
                 return false;
             }
@@ -331,7 +331,7 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
 
             // A missing folder throws here, inside a sender's enumeration rather than at the
             // public call.
-            String[] files = Directory.GetFiles(LogSenderProvider.logFolder)
+            String[] files = Directory.GetFiles(logFolder)
                 .OrderByDescending(f => new FileInfo(f).LastWriteTime).ToArray();
 
             var date = requestData?.date?.Date ?? today;
@@ -347,9 +347,9 @@ namespace Brarovo.Front.Api.TallaRel.LogSender
             {
                 // Distinct removes only repeated names; two different names that match the same
                 // file still send it twice.
-                foreach (var lg in logNames.Distinct())
+                foreach (var logName in logNames.Distinct())
                 {
-                    if (TryGetLogFilePath(files, prefix, lg, extension, out var logFilePath))
+                    if (TryGetLogFilePath(files, prefix, logName, extension, out var logFilePath))
                         yield return (logFilePath, isOldFile);
                 }
             }

@@ -33,8 +33,7 @@ namespace Brarovo.Front.Api.TallaRel.LogSender.Senders.Text
 			HttpResponseMessage response = await UploadTextToUriAsync(text, uploadUri);
 			string responseMessage = await response.Content.ReadAsStringAsync();
 
-			LogSendResult result = new LogSendResult(response.StatusCode == HttpStatusCode.OK, responseMessage, null, null);
-			return result;
+			return new LogSendResult(response.StatusCode == HttpStatusCode.OK, responseMessage, null, null);
 		}
 
 
@@ -59,8 +58,7 @@ namespace Brarovo.Front.Api.TallaRel.LogSender.Senders.Text
 			HttpResponseMessage response = await UploadTextToUriAsync(stream, uploadUri);
 			string responseMessage = await response.Content.ReadAsStringAsync();
 
-			LogSendResult result = new LogSendResult(response.StatusCode == HttpStatusCode.OK, responseMessage, null, null);
-			return result;
+			return new LogSendResult(response.StatusCode == HttpStatusCode.OK, responseMessage, null, null);
 		}
 
 		private async Task<HttpResponseMessage> UploadTextToUriAsync(string text, Uri uploadUri)
