@@ -281,8 +281,8 @@ namespace Brarovo.Front.Api.TallaRel
                                 // the request timestamp; without a timestamp it is left out.
                                 var now = DateTime.UtcNow;
                                 TimeSpan? delta = now - body.timestamp;
-                                var udelta = (int?)delta?.TotalMilliseconds;
-                                response.data = new { request_ts = body.timestamp, server_time = now.ToString("o"), latency_estimated_ms = udelta, status = "healthy" };
+                                var milliseconds = (int?)delta?.TotalMilliseconds;
+                                response.data = new { request_ts = body.timestamp, server_time = now.ToString("o"), latency_estimated_ms = milliseconds, status = "healthy" };
 
                                 break;
                             }
@@ -333,11 +333,10 @@ namespace Brarovo.Front.Api.TallaRel
                                         if (order.IsBanquetOrder && order.ReserveId.HasValue)
                                         {
                                             // Получаем информацию о резерве по его ID
-                                            var rs = PluginContext.Operations.GetReserveById(order.ReserveId.Value).Status;
                                             // A banquet order whose reserve is still in New status
                                             // is hidden, so an unconfirmed banquet is not offered
                                             // for payment.
-                                            return rs != ReserveStatus.New;
+                                            return PluginContext.Operations.GetReserveById(order.ReserveId.Value).Status != ReserveStatus.New;
                                         }
                                         // Условие проверяет, не является ли заказ банкетным
                                         return true;
@@ -418,15 +417,15 @@ namespace Brarovo.Front.Api.TallaRel
                                     break;
                                 }
 
-                                var closed_orders = GetAllOrders(body.table_id);
+                                var table_orders = GetAllOrders(body.table_id);
                                 // The last paid order is the closed, non-delivery order on this
                                 // table with the highest number.
-                                var closed_orders_f = closed_orders
+                                var paid_orders = table_orders
                                     .Where(a => !(a is IDeliveryOrder))
                                     .Where(a => a.Status == OrderStatus.Closed)
                                     .Where(a => a.Tables.FirstOrDefault(b => b.Id == body.table_id) != null)
                                     .OrderByDescending(a => a.Number);
-                                var last_order = closed_orders_f.FirstOrDefault();
+                                var last_order = paid_orders.FirstOrDefault();
                                 if (last_order != null)
                                 {
                                     response.data = new { order = ConvertToOrder(last_order) };
@@ -560,13 +559,13 @@ namespace Brarovo.Front.Api.TallaRel
 
                                     // Prepayments and payments processed as discounts have already
                                     // been paid, so they are excluded from the remainder.
-                                    var alreadyPay1 = order.Payments.Where(x => x.IsPrepay).Sum(x => x.Sum);
-                                    var alreadyPay2 = order.Payments.Where(x => x.IsProcessedAsDiscount).Sum(x => x.Sum);
+                                    var prepay_sum = order.Payments.Where(x => x.IsPrepay).Sum(x => x.Sum);
+                                    var discount_sum = order.Payments.Where(x => x.IsProcessedAsDiscount).Sum(x => x.Sum);
 
                                     // Worked example: ResultSum 1000, bonus 100, prepaid 200,
                                     // discount payment 50 gives 650 left to pay. A body.sum of 400
                                     // with items then counts as a partial payment.
-                                    var leftToPay = order.ResultSum - body.bonus_to_apply - alreadyPay1 - alreadyPay2;
+                                    var leftToPay = order.ResultSum - body.bonus_to_apply - prepay_sum - discount_sum;
                                     // A partial payment needs an item list, because only the
                                     // listed items are moved out. Without items the whole order is
                                     // paid.
@@ -591,13 +590,13 @@ namespace Brarovo.Front.Api.TallaRel
                                         // split can be traced later. The source order remains open
                                         // with the unpaid items.
                                         ExternalDataHelper.SaveExternalData(body.order_id.Value, order, newOrder);
-                                        orderId = (Guid?)newOrder.Id;
+                                        orderId = newOrder.Id;
                                         order = PluginContext.Operations.GetOrderById(newOrder.Id);
                                     }
 
                                     // The receipt details are taken before any split, so every
                                     // part uses the same receipt info.
-                                    var chequeAdditionalInfo1 = SetChequeAdditionalInfo(body, order);
+                                    var chequeAdditionalInfo = SetChequeAdditionalInfo(body, order);
                                     var checkSplitResult = PluginContext.Operations.NeedToSplitOrderBeforePayment(operations.GetOrderById(order.Id));
                                     // These results mean the order must be split between cash
                                     // registers before payment, which happens when it spans two
@@ -619,7 +618,7 @@ namespace Brarovo.Front.Api.TallaRel
                                         ExternalDataHelper.SaveExternalData(order, aggrData, newSplittedOrders);
                                         var mainOrderId = order.Id;
                                         var externalData = new ExternalData() { MainOrderId = mainOrderId };
-                                        var newOrderIds = new List<Order>();
+                                        var orders = new List<Order>();
                                         for (var i = 0; i < newSplittedOrders.Count; i++)
                                         {
                                             var newSplittedOrder = newSplittedOrders[i];
@@ -630,10 +629,10 @@ namespace Brarovo.Front.Api.TallaRel
                                             {
                                                 if (body.bonus_to_apply > 0)
                                                 {
-                                                    var j = GetOrderResultWithLoyalty(new List<Order>() { ConvertToOrder(newSplittedOrder) }).FirstOrDefault();
-                                                    PluginContext.Log.Info($"Loyalty for new order {newSplittedOrder.Id}: {JsonConvert.SerializeObject(j.loyalty)}");
+                                                    var orderWithLoyalty = GetOrderResultWithLoyalty(new List<Order>() { ConvertToOrder(newSplittedOrder) }).FirstOrDefault();
+                                                    PluginContext.Log.Info($"Loyalty for new order {newSplittedOrder.Id}: {JsonConvert.SerializeObject(orderWithLoyalty.loyalty)}");
                                                     // Сначала вычисляем, сколько бонусов можно применить к текущему ордеру
-                                                    var bonusesToApply = Math.Min(j.loyalty.balance.max_to_apply, body.bonus_to_apply);
+                                                    var bonusesToApply = Math.Min(orderWithLoyalty.loyalty.balance.max_to_apply, body.bonus_to_apply);
 
                                                     // Вычитаем примененные бонусы только один раз
                                                     body.bonus_to_apply -= bonusesToApply;
@@ -681,9 +680,9 @@ namespace Brarovo.Front.Api.TallaRel
                                                     // receipt.
                                                     if (isOfdSupported ?? true)
                                                     {
-                                                        operations.PrintFiscalChequeBeforePaymentOrder(PluginContext.Operations.GetOrderById(newSplittedOrder.Id), true, CredentialsHelper.GetCredentials(manuallyCreateChequeForPrepay: true), chequeAdditionalInfo1);
+                                                        operations.PrintFiscalChequeBeforePaymentOrder(PluginContext.Operations.GetOrderById(newSplittedOrder.Id), true, CredentialsHelper.GetCredentials(manuallyCreateChequeForPrepay: true), chequeAdditionalInfo);
                                                     }
-                                                    newOrderIds.Add(ConvertToOrder(PluginContext.Operations.GetOrderById(newSplittedOrder.Id), check.PointOfSale.Name, order.Id));
+                                                    orders.Add(ConvertToOrder(PluginContext.Operations.GetOrderById(newSplittedOrder.Id), check.PointOfSale.Name, order.Id));
                                                     PluginContext.Log.Info($"orderId {newSplittedOrder.Id} LastChangedTerminalId  {PluginContext.Operations.GetOrderById(newSplittedOrder.Id).LastChangedTerminalId}");
                                                     // A successful part moves on to the next one. The
                                                     // reply is built only after all parts are done.
@@ -707,7 +706,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                     }
                                                     else if (ex.Message.Contains("is not available"))
                                                     {
-                                                        newOrderIds.Add(ConvertToOrder(PluginContext.Operations.GetOrderById(newSplittedOrder.Id), check.PointOfSale.Name, order.Id));
+                                                        orders.Add(ConvertToOrder(PluginContext.Operations.GetOrderById(newSplittedOrder.Id), check.PointOfSale.Name, order.Id));
                                                     }
                                                     continue;
                                                 }
@@ -777,7 +776,7 @@ namespace Brarovo.Front.Api.TallaRel
                                         // marked as not needing a receipt.
                                         response.data = new
                                         {
-                                            orders = newOrderIds,
+                                            orders = orders,
                                             error_message = "",
                                         };
                                         break;
@@ -823,7 +822,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             PluginContext.Log.Info($"isOfdSupported {isFiscoalizationNeeded}");
                                             if (isFiscoalizationNeeded && !(order is IDeliveryOrder))
                                             {
-                                                operations.PrintFiscalChequeBeforePaymentOrder(PluginContext.Operations.GetOrderById(order.Id), true, CredentialsHelper.GetCredentials(manuallyCreateChequeForPrepay: true), chequeAdditionalInfo1);
+                                                operations.PrintFiscalChequeBeforePaymentOrder(PluginContext.Operations.GetOrderById(order.Id), true, CredentialsHelper.GetCredentials(manuallyCreateChequeForPrepay: true), chequeAdditionalInfo);
                                             }
                                             PluginContext.Log.Info($"orderId {order.Id} LastChangedTerminalId  {PluginContext.Operations.GetOrderById(order.Id).LastChangedTerminalId}");
                                             response.data = new
@@ -1104,12 +1103,12 @@ namespace Brarovo.Front.Api.TallaRel
 
                                     IOrder newOrder = null;
                                     PluginContext.Log.Info($"data.sum {body.sum} order.ResultSum {order.ResultSum}");
-                                    var alreadyPay1 = order.Payments.Where(x => x.IsPrepay).Sum(x => x.Sum);
-                                    var alreadyPay2 = order.Payments.Where(x => x.IsProcessedAsDiscount).Sum(x => x.Sum);
+                                    var prepay_sum = order.Payments.Where(x => x.IsPrepay).Sum(x => x.Sum);
+                                    var discount_sum = order.Payments.Where(x => x.IsProcessedAsDiscount).Sum(x => x.Sum);
 
                                     // Same remainder as in intent: order sum minus bonus,
                                     // prepayments and discount payments.
-                                    var leftToPay = order.ResultSum - body.bonus_to_apply - alreadyPay1 - alreadyPay2;
+                                    var leftToPay = order.ResultSum - body.bonus_to_apply - prepay_sum - discount_sum;
                                     if (body.sum < leftToPay && body.items != null)
                                     {
                                         if (!(Settings.Default.multi_entity_enabled))
@@ -1121,11 +1120,11 @@ namespace Brarovo.Front.Api.TallaRel
                                     }
                                     // The original order id is kept so the split parts can point
                                     // back to it in the reply.
-                                    var currentOrder = order.Id;
+                                    var parentOrderId = order.Id;
                                     if (newOrder is not null)
                                     {
                                         ExternalDataHelper.SaveExternalData(body.order_id.Value, order, newOrder);
-                                        orderId = (Guid?)newOrder.Id;
+                                        orderId = newOrder.Id;
                                         order = PluginContext.Operations.GetOrderById(newOrder.Id);
                                     }
 
@@ -1147,7 +1146,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             ExternalDataHelper.SaveExternalData(order, aggrData, newSplittedOrders);
                                             var mainOrderId = order.Id;
                                             var externalData = new ExternalData() { MainOrderId = mainOrderId };
-                                            var newOrderIds = new List<Order>();
+                                            var orders = new List<Order>();
                                             for (var i = 0; i < newSplittedOrders.Count; i++)
                                             {
                                                 var newSplittedOrder = newSplittedOrders[i];
@@ -1158,10 +1157,10 @@ namespace Brarovo.Front.Api.TallaRel
                                                     {
                                                         // isBeingPaid is passed so the loyalty figures are
                                                         // calculated for an order that is being paid.
-                                                        var j = GetOrderResultWithLoyalty(new List<Order>() { ConvertToOrder(newSplittedOrder, isBeingPaid: true) }).FirstOrDefault();
-                                                        PluginContext.Log.Info($"Loyalty for new order {newSplittedOrder.Id}: {JsonConvert.SerializeObject(j.loyalty)}");
+                                                        var orderWithLoyalty = GetOrderResultWithLoyalty(new List<Order>() { ConvertToOrder(newSplittedOrder, isBeingPaid: true) }).FirstOrDefault();
+                                                        PluginContext.Log.Info($"Loyalty for new order {newSplittedOrder.Id}: {JsonConvert.SerializeObject(orderWithLoyalty.loyalty)}");
                                                         // Сначала вычисляем, сколько бонусов можно применить к текущему ордеру
-                                                        var bonusesToApply = Math.Min(j.loyalty.balance.max_to_apply, body.bonus_to_apply);
+                                                        var bonusesToApply = Math.Min(orderWithLoyalty.loyalty.balance.max_to_apply, body.bonus_to_apply);
 
                                                         // Вычитаем примененные бонусы только один раз
                                                         body.bonus_to_apply -= bonusesToApply;
@@ -1172,7 +1171,7 @@ namespace Brarovo.Front.Api.TallaRel
 
                                                     }
                                                 }
-                                                var check1 = PluginContext.Operations.NeedToSplitOrderBeforePayment(PluginContext.Operations.GetOrderById(newSplittedOrder.Id));
+                                                var splittedOrderCheck = PluginContext.Operations.NeedToSplitOrderBeforePayment(PluginContext.Operations.GetOrderById(newSplittedOrder.Id));
                                                 // Same split of the money over the parts as in the
                                                 // intent step.
                                                 var alreadyPayed = Math.Min(body.sum, newSplittedOrder.ResultSum - newSplittedOrder.Payments.Sum(a => a.Sum));
@@ -1182,7 +1181,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                 }
                                                 else
                                                 {
-                                                    AddPaymentItemByPaymentType(request, operations, check1, newSplittedOrder, alreadyPayed);
+                                                    AddPaymentItemByPaymentType(request, operations, splittedOrderCheck, newSplittedOrder, alreadyPayed);
                                                 }
 
 
@@ -1254,13 +1253,13 @@ namespace Brarovo.Front.Api.TallaRel
                                                 // Every part is listed in the reply whether it was
                                                 // closed or not, together with its point-of-sale
                                                 // name and the original order id.
-                                                newOrderIds.Add(ConvertToOrder(PluginContext.Operations.GetOrderById(newSplittedOrder.Id), check1.PointOfSale.Name, currentOrder, isBeingPaid: true));
+                                                orders.Add(ConvertToOrder(PluginContext.Operations.GetOrderById(newSplittedOrder.Id), splittedOrderCheck.PointOfSale.Name, parentOrderId, isBeingPaid: true));
 
 
                                             }
                                             response.data = new
                                             {
-                                                orders = newOrderIds,
+                                                orders = orders,
                                                 error_message = "",
                                             };
                                             break;
@@ -1430,11 +1429,11 @@ namespace Brarovo.Front.Api.TallaRel
                                     // booking_id is the reserve id, and the prepayment is booked
                                     // against the reserve's order.
                                     var body = (request.data as JToken).ToObject<BanquetBody>();
-                                    var orderId = body.booking_id;
+                                    var reserveId = body.booking_id;
                                     var prepayValue = body.prepayment_amount;
                                     var inn = body.inn;
 
-                                    var reserve = PluginContext.Operations.TryGetReserveById(orderId);
+                                    var reserve = PluginContext.Operations.TryGetReserveById(reserveId);
                                     if (reserve == null)
                                     {
                                         response.success = false;
@@ -1478,11 +1477,11 @@ namespace Brarovo.Front.Api.TallaRel
                                     {
                                         var clientId = reserve.Client?.Id;
                                         PluginContext.Log.Info(string.Format("reserve.Client?.Id {0}", reserve.Client?.Id));
-                                        var customerIds = order.CustomerIds.FirstOrDefault();
+                                        var customerId = order.CustomerIds.FirstOrDefault();
                                         // The first customer on the order takes priority over the
                                         // reserve's client. With neither, the email is bound to no
                                         // client and the prepayment still goes ahead.
-                                        if (customerIds != default(Guid))
+                                        if (customerId != default(Guid))
                                         {
                                             PluginContext.Log.Info("customerIds: " + string.Join(",", order.CustomerIds));
                                             clientId = order.CustomerIds.FirstOrDefault();
@@ -1494,16 +1493,16 @@ namespace Brarovo.Front.Api.TallaRel
                                         {
                                             var client = PluginContext.Operations.GetClientById(clientId.Value);
 
-                                            var dt = client.Emails.Select(x => new EmailDto() { EmailValue = x.Value, IsMain = x.IsMain }).ToList();
-                                            PluginContext.Log.Info($"Уже заполнены {string.Join(" ,", dt.Select(x => x.EmailValue).ToList())} ");
+                                            var emails = client.Emails.Select(x => new EmailDto() { EmailValue = x.Value, IsMain = x.IsMain }).ToList();
+                                            PluginContext.Log.Info($"Уже заполнены {string.Join(" ,", emails.Select(x => x.EmailValue).ToList())} ");
                                             // If the email is new, the client's email list is replaced
                                             // by this one address marked as main. An email already on
                                             // the list leaves the client unchanged.
-                                            if (!dt.Any(x => x.EmailValue == body.email))
+                                            if (!emails.Any(x => x.EmailValue == body.email))
                                             {
-                                                dt = new List<EmailDto>() { new EmailDto() { EmailValue = body.email, IsMain = true } };
+                                                emails = new List<EmailDto>() { new EmailDto() { EmailValue = body.email, IsMain = true } };
                                                 PluginContext.Log.Info("Добавили почту");
-                                                PluginContext.Operations.ChangeClientEmails(dt, client, CredentialsHelper.GetCredentials());
+                                                PluginContext.Operations.ChangeClientEmails(emails, client, CredentialsHelper.GetCredentials());
                                             }
                                             else
                                             {
@@ -1576,8 +1575,7 @@ namespace Brarovo.Front.Api.TallaRel
                                 // notification. An unknown or badly formed id throws and is only
                                 // logged.
                                 var id = Guid.Parse(request.id);
-                                var x = closed_orders[id];
-                                var externalId = x.Item1;
+                                var externalId = closed_orders[id].Item1;
                                 PluginContext.Log.Info($"Closed order for order: {closed_orders[id].Item1} {(request.success ? "Успешно" : "С ошибкой")}");
                                 // The service's success flag is stored next to the external id so
                                 // the sender, which waits on this entry, can see the outcome.
@@ -1594,8 +1592,7 @@ namespace Brarovo.Front.Api.TallaRel
                             try
                             {
                                 var id = Guid.Parse(request.id);
-                                var x = cashdeskSessions[id];
-                                var externalId = x.Item1;
+                                var externalId = cashdeskSessions[id].Item1;
                                 PluginContext.Log.Info($"Оповестили об изменении кассовой смены {cashdeskSessions[id].Item1} {(request.success ? "Успешно" : "С ошибкой")}");
                                 cashdeskSessions[id] = (externalId, request.success);
                             }
@@ -1610,8 +1607,7 @@ namespace Brarovo.Front.Api.TallaRel
                             try
                             {
                                 var id = Guid.Parse(request.id);
-                                var x = update_booking_status[id];
-                                var externalId = x.Item1;
+                                var externalId = update_booking_status[id].Item1;
                                 PluginContext.Log.Info($"Update booking status for reserve: {update_booking_status[id].Item1} {(request.success ? "Успешно" : "С ошибкой")}");
                                 update_booking_status[id] = (externalId, request.success);
                             }
@@ -1690,7 +1686,7 @@ namespace Brarovo.Front.Api.TallaRel
                                             order = PluginContext.Operations.GetOrderById(orderId.Value);
                                             // The bonus limit is calculated only after the client
                                             // has been added to the order and the order re-read.
-                                            var value = IikoCardApi.Calculate(data, order.Id);
+                                            var calculateResult = IikoCardApi.Calculate(data, order.Id);
                                             response.data = new
                                             {
                                                 user_info = new
@@ -1703,7 +1699,7 @@ namespace Brarovo.Front.Api.TallaRel
                                                 bonus_info = new
                                                 {
                                                     balance = data.walletBalances.FirstOrDefault()?.balance,
-                                                    maxBonusToBePaid = value?.availablePayments.FirstOrDefault()?.maxSum ?? 0,
+                                                    maxBonusToBePaid = calculateResult?.availablePayments.FirstOrDefault()?.maxSum ?? 0,
                                                     accruedBonus = false,
                                                 }
                                             };
@@ -1732,13 +1728,13 @@ namespace Brarovo.Front.Api.TallaRel
                                         var data = PluginContext.Operations.CallExternalOperation<string, string>(Settings.Default.loyalty_module_id, "LoyaltyExchange", "Checkin", JsonConvert.SerializeObject(new { type = body.type, order_id = body.order_id, identifier = body.identifier }), null);
                                         if (data != null)
                                         {
-                                            var json = JsonConvert.DeserializeObject<ErrorResponse>(data);
+                                            var errorResponse = JsonConvert.DeserializeObject<ErrorResponse>(data);
                                             // The module's JSON is checked for its own error flag
                                             // before it is used as the reply data.
-                                            if (json?.error == true)
+                                            if (errorResponse?.error == true)
                                             {
                                                 response.success = false;
-                                                response.description = json.error_message;
+                                                response.description = errorResponse.error_message;
                                             }
                                             else
                                             {
@@ -1863,8 +1859,8 @@ namespace Brarovo.Front.Api.TallaRel
                                 }
                                 else
                                 {
-                                    var orders1 = GetOrderResultWithLoyalty(orders.Select(a => ConvertToOrder(a)).ToList());
-                                    response.data = new { orders = orders1 };
+                                    var orders_result = GetOrderResultWithLoyalty(orders.Select(a => ConvertToOrder(a)).ToList());
+                                    response.data = new { orders = orders_result };
                                 }
 
                                 response.success = true;
@@ -1970,7 +1966,7 @@ namespace Brarovo.Front.Api.TallaRel
                                 var startTime = body.date.Date;
                                 // The start is the date at midnight plus the time. For example,
                                 // 19:30 with duration 120 starts at 19:30 and ends at 21:30.
-                                var dtStart = (startTime).Add(body.time);
+                                var dtStart = startTime.Add(body.time);
                                 var dtEnd = dtStart.Add(TimeSpan.FromMinutes(body.duration));
                                 PluginContext.Log.Info("Date is " + dtStart);
                                 // The tables are checked for overlap in that interval before any
@@ -2015,23 +2011,23 @@ namespace Brarovo.Front.Api.TallaRel
                                 // reports it. The reply above goes out without waiting for it.
                                 Task.Run(async () =>
                                 {
-                                    IReserve reserve1 = null;
-                                    while (reserve1 == null)
+                                    IReserve reserveWithOrder = null;
+                                    while (reserveWithOrder == null)
                                     {
                                         await Task.Delay(200);
                                         // The cache is cleared on every poll so the order bound to
                                         // the reserve becomes visible.
                                         PluginContext.Operations.ClearCache();
-                                        var reserve2 = PluginContext.Operations.GetReserveById(reserve.Id);
-                                        if (reserve2.Order != null)
+                                        var currentReserve = PluginContext.Operations.GetReserveById(reserve.Id);
+                                        if (currentReserve.Order != null)
                                         {
-                                            reserve1 = reserve2;
+                                            reserveWithOrder = currentReserve;
                                         }
                                     }
 
-                                    var orders = reserve1.Order;
+                                    var reserveOrder = reserveWithOrder.Order;
 
-                                    (Guid externalId, bool? is_success) order;
+                                    (Guid externalId, bool? is_success) bookingStatus;
                                     Guid id;
 
                                     while (true)
@@ -2042,46 +2038,46 @@ namespace Brarovo.Front.Api.TallaRel
                                         // is registered with a null outcome as the pending entry.
                                         id = Guid.NewGuid();
 
-                                        if (!update_booking_status.TryGetValue(id, out order))
+                                        if (!update_booking_status.TryGetValue(id, out bookingStatus))
                                         {
 
 
-                                            update_booking_status.Add(id, (orders.Id, null));
+                                            update_booking_status.Add(id, (reserveOrder.Id, null));
                                             break;
                                         }
                                     }
                                     // The order and tables are sent under the registered id, so the
                                     // service's update_booking_status reply finds the pending entry.
-                                    PluginContext.Log.Info("Наконец-то получили order " + orders);
-                                    var updatedOrder = PluginContext.Operations.GetOrderById(orders.Id);
-                                    var ord = new Request() { pos_id = Settings.Default.pos_id, data = JsonConvert.SerializeObject(new { order = ConvertToOrder(updatedOrder), Tables = PluginContext.Operations.GetRestaurantSections().SelectMany(a => a.Tables).Select(a => new { uuid = a.Id, number = a.Number }) }), id = id.ToString(), method = "update_booking_status", timestamp = DateTime.Now, pos_type = "iiko" };
-                                    PluginContext.Log.Info("отправили" + JsonConvert.SerializeObject(ord));
+                                    PluginContext.Log.Info("Наконец-то получили order " + reserveOrder);
+                                    var updatedOrder = PluginContext.Operations.GetOrderById(reserveOrder.Id);
+                                    var statusRequest = new Request() { pos_id = Settings.Default.pos_id, data = JsonConvert.SerializeObject(new { order = ConvertToOrder(updatedOrder), Tables = PluginContext.Operations.GetRestaurantSections().SelectMany(a => a.Tables).Select(a => new { uuid = a.Id, number = a.Number }) }), id = id.ToString(), method = "update_booking_status", timestamp = DateTime.Now, pos_type = "iiko" };
+                                    PluginContext.Log.Info("отправили" + JsonConvert.SerializeObject(statusRequest));
                                     var context = SynchronizationContext.Current;
                                     // The send waits for ws_thread first and then goes
                                     // through ws_old, whatever native_sockets says.
                                     await ws_thread;
-                                    await ws_old.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(ord))), WebSocketMessageType.Text, true, source.Token);
+                                    await ws_old.SendAsync(new ArraySegment<byte>(Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(statusRequest))), WebSocketMessageType.Text, true, source.Token);
                                     await context;
                                     // The loop then polls the entry every 100 ms until the reply
                                     // arrives; either outcome is only logged.
                                     while (true)
                                     {
                                         // wait for answer
-                                        if (order.is_success == false)
+                                        if (bookingStatus.is_success == false)
                                         {
-                                            PluginContext.Log.Error(string.Format("update_booking_status request failed for request {0}", order.externalId));
+                                            PluginContext.Log.Error(string.Format("update_booking_status request failed for request {0}", bookingStatus.externalId));
                                             break;
                                         }
-                                        else if (order.is_success == true)
+                                        else if (bookingStatus.is_success == true)
                                         {
-                                            PluginContext.Log.Info(string.Format("update_booking_status request succeeded for request {0}", order.externalId));
+                                            PluginContext.Log.Info(string.Format("update_booking_status request succeeded for request {0}", bookingStatus.externalId));
                                             break;
                                         }
                                         else
                                         {
-                                            PluginContext.Log.Info(string.Format("update_booking_status Waiting for answer from request {0}", order.externalId));
+                                            PluginContext.Log.Info(string.Format("update_booking_status Waiting for answer from request {0}", bookingStatus.externalId));
                                             await Task.Delay(100);
-                                            update_booking_status.TryGetValue(id, out order);
+                                            update_booking_status.TryGetValue(id, out bookingStatus);
                                         }
                                     }
 
