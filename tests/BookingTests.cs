@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Brarovo.Front.Api.TallaRel.Tests
 {
-    /// <summary>hold_booking (A13), confirm_prepayment (A14) and the auto-cancel of an unpaid hold (B9).</summary>
+    /// <summary>hold_booking, confirm_prepayment and the auto-cancel of an unpaid hold.</summary>
     public class BookingTests : IClassFixture<PluginRun>
     {
         private static readonly Guid Table3 = Guid.Parse("844a73af-d8aa-41b9-ae34-c48a4a7c7255");

@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Brarovo.Front.Api.TallaRel.Tests
 {
-    /// <summary>intent_pay_order (A11), pay_order (A12) and the reply cache through pay_order (A20).</summary>
+    /// <summary>intent_pay_order, pay_order and the reply cache through pay_order.</summary>
     public class PaymentTests : IClassFixture<PluginRun>
     {
         internal static readonly Guid Table1 = Guid.Parse("eb839134-ff30-4810-b678-9f87ac35a0a0");

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Brarovo.Front.Api.TallaRel.Tests
 {
-    /// <summary>The rules the till-side jobs rest on: split plans and links, pending links, resubscription, error and data helpers.</summary>
+    /// <summary>The rules the till-side work rests on: split plans and links, pending links, resubscription, error and data helpers.</summary>
     public class RuleTests
     {
         public RuleTests()

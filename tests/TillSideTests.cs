@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Brarovo.Front.Api.TallaRel.Tests
 {
-    /// <summary>What the till calls or notifies (jobs B1-B7), with the service stand-in answering success.</summary>
+    /// <summary>What the till calls or notifies, with the service stand-in answering success.</summary>
     public class TillSideTests : IClassFixture<PluginRun>
     {
         private readonly Till till;
@@ -181,7 +181,7 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         }
     }
 
-    /// <summary>The same jobs with a service that refuses every refund.</summary>
+    /// <summary>The same till calls with a service that refuses every refund.</summary>
     public class RefusedRefundTests : IClassFixture<RefusedRefundTests.RefusingRun>
     {
         public sealed class RefusingRun : PluginRun
@@ -234,7 +234,7 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         }
     }
 
-    /// <summary>A pending order link saved while the order was locked, on disk before the plug-in starts (B8).</summary>
+    /// <summary>A pending order link saved while the order was locked, on disk before the plug-in starts.</summary>
     public class PendingLinkTests : IClassFixture<PendingLinkTests.PendingLinkRun>
     {
         private static readonly Guid Order = new Guid("2f8c1d7e-5b43-4a96-8e0f-c71a3d92b645");
@@ -290,7 +290,7 @@ namespace Brarovo.Front.Api.TallaRel.Tests
         }
     }
 
-    /// <summary>The start class on a till that is not the main one of its group (B10).</summary>
+    /// <summary>The start class on a till that is not the main one of its group.</summary>
     public class NonMainTillTests
     {
         [Fact]
